@@ -1,0 +1,25 @@
+using System.Runtime.Serialization;
+using FendaVia.Em2s;
+
+namespace FendaVia.Influx.Hydrology;
+
+/// <summary>
+/// Forecast source
+/// </summary>
+[LocalizableDisplayName(typeof (HydrologyResources), "ForecastSource")]
+[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+public enum ForecastSource
+{
+    /// <summary>
+    /// Meteorological radar
+    /// </summary>
+    [EnumMember]
+    [LocalizableEnumMemberDisplayName(typeof (HydrologyResources), "Radar")]
+    Radar = 0,
+    /// <summary>
+    /// Meteorological model 
+    /// </summary>
+    [EnumMember]
+    [LocalizableEnumMemberDisplayName(typeof (HydrologyResources), "MeteoModel")]
+    MeteoModel = 1,
+}

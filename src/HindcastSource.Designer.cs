@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+using FendaVia.Em2s;
+
+namespace FendaVia.Influx.Hydrology;
+
+[LocalizableDisplayName(typeof (HydrologyResources), "HindcastSource")]
+[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+public enum HindcastSource
+{
+    /// <summary>
+    /// Regular meteorological pluviometers
+    /// </summary>
+    [EnumMember]
+    [LocalizableEnumMemberDisplayName(typeof (HydrologyResources), "Pluviometers")]
+    Pluviometer = 0,
+    /// <summary>
+    /// Radar
+    /// </summary>
+    [EnumMember]
+    [LocalizableEnumMemberDisplayName(typeof (HydrologyResources), "Radar")]
+    Radar = 1,
+}

@@ -627,6 +627,15 @@ namespace FendaVia.Influx.Hydrology {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Forecast source.
+        /// </summary>
+        internal static string ForecastSource {
+            get {
+                return ResourceManager.GetString("ForecastSource", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Hindcast offset.
         /// </summary>
         internal static string HindcastOffset {
@@ -938,6 +947,15 @@ namespace FendaVia.Influx.Hydrology {
         internal static string MergeEvent {
             get {
                 return ResourceManager.GetString("MergeEvent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Meteorology Model.
+        /// </summary>
+        internal static string MeteoModel {
+            get {
+                return ResourceManager.GetString("MeteoModel", resourceCulture);
             }
         }
         

@@ -676,7 +676,7 @@ namespace FendaVia.Influx.Hydrology
             // has it enabled.
             foreach (var catchment in areas.OfType<Entities.Catchment>())
             {
-                var netRainSetting = catchment.GetAttachedProperty<Rainfall.Entities.NetRainSetting>();
+                var netRainSetting = catchment.GetAttachedProperty<NetRainSetting>();
                 if (netRainSetting.Enable)
                 {
                     return true;

@@ -92,7 +92,7 @@ namespace FendaVia.Influx.Hydrology.Hydrologic
 					{
 						var value = ComputeItemTimeStep(item, rainIntensityRow.Value);
 						value += item.Output.DryWeatherFlow;
-						item.ComputedFlow.Add(InfluxDataSampleHelper.CreateRaw(time, value, isError: true, DataSampleQuality.Good));
+						item.ComputedFlow.Add(InfluxDataSampleHelper.CreateRaw(time, value, isValid: true, DataSampleQuality.Good));
 					}
 
 					// duplication d'état

@@ -1,0 +1,276 @@
+// Stand-in for the host platform: FendaVia.Influx.Rainfall.Execution (the rainfall computation engine and its inputs/results) and FendaVia.Influx.OfflineSimulation.
+using FendaVia.Em2s.TimeSeries;
+using FendaVia.Em2s.TimeSeries.ForecastData;
+using FendaVia.Influx.Entities;
+using FendaVia.Influx.Execution;
+using FendaVia.Influx.Rainfall.Entities;
+using FendaVia.Influx.Spatial;
+
+namespace FendaVia.Influx.Rainfall.Execution
+{
+    public class AreaComputeInformation
+    {
+        public AreaComputeInformation(RainArea area, IEnumerable<RainGauge> pluviometers)
+        {
+            Area = area;
+            Pluviometers = pluviometers;
+            TimeSeries = (pluviometers ?? Enumerable.Empty<RainGauge>())
+                .Select(g => g?.PrecipitationTimeSeries).Where(s => s != null).Cast<TimeSeriesBase>().ToArray();
+        }
+
+        public AreaComputeInformation(RainArea area, ITimeSeriesBase timeSeries)
+        {
+            Area = area;
+            TimeSeries = timeSeries is TimeSeriesBase series ? new[] { series } : Array.Empty<TimeSeriesBase>();
+        }
+
+        public RainArea Area { get; }
+        public IEnumerable<RainGauge> Pluviometers { get; }
+        public IEnumerable<TimeSeriesBase> TimeSeries { get; }
+    }
+
+    public class IntervalTime(DateTime? start, DateTime? end)
+    {
+        public DateTime? Start { get; set; } = start;
+        public DateTime? End { get; set; } = end;
+
+        public override string ToString() => $"{Start:u} - {End:u}";
+    }
+
+    public class RainfallInputComputation(RainfallInput input, IEnumerable<AreaComputeInformation> computeInformations, DateTime startTime, DateTime endTime)
+    {
+        public RainfallInput Input { get; } = input;
+        public IEnumerable<AreaComputeInformation> ComputeInformations { get; } = computeInformations.ToArray();
+        public DateTime StartTime { get; } = startTime;
+        public DateTime EndTime { get; } = endTime;
+    }
+
+    public class RainfallComputationContext(CancellationToken cancellationToken)
+    {
+        public CancellationToken CancellationToken { get; } = cancellationToken;
+        public DateTime StartTime { get; set; }
+        public DateTime EndTime { get; set; }
+        public RainArea[] RainAreas { get; set; } = Array.Empty<RainArea>();
+        public RainfallInput[] RainInputs { get; set; } = Array.Empty<RainfallInput>();
+        public TimeSpan MaxForecast { get; set; }
+        public bool ComputeForecast { get; set; }
+        public bool ComputeNetRain { get; set; }
+        public TaskProgress Progress { get; set; }
+        public TimeSpan StepResult { get; set; }
+        public TimeSpan ComputationStep { get; set; }
+        public string ExportFolder { get; set; }
+    }
+
+    public interface IRainfallComputationService
+    {
+        IEnumerable<RainfallComputationItems> ComputeRainfall(RainfallComputationContext context);
+    }
+
+    /// <summary>One named result set: samples per area id, ordered by time.</summary>
+    public class RainfallComputationItems(string name)
+    {
+        readonly Dictionary<Guid, SortedList<DateTime, DataSample<double>>> samples = new();
+
+        public string Name { get; } = name;
+
+        public IEnumerable<Guid> AreaIds => samples.Keys;
+
+        public void Add(Guid areaId, DataSample<double> sample)
+        {
+            if (!samples.TryGetValue(areaId, out var list))
+                samples[areaId] = list = new SortedList<DateTime, DataSample<double>>();
+            list[sample.Time] = sample;
+        }
+
+        public DataSample<double>[] GetSamples(Guid areaId) =>
+            samples.TryGetValue(areaId, out var list) ? list.Values.ToArray() : Array.Empty<DataSample<double>>();
+    }
+
+    /// <summary>
+    /// The host's rainfall engine: per input and area, one value per result step from StartTime to EndTime
+    /// (gauges: mean of the valid samples; meteo model: its sample; spatial: mean of the non-null cells),
+    /// forecasts issued at EndTime up to EndTime + MaxForecast, "Raw Rain" = first input with a value, "NetRain" = raw rain.
+    /// </summary>
+    public class RainfallComputationService : IRainfallComputationService
+    {
+        public IEnumerable<RainfallComputationItems> ComputeRainfall(RainfallComputationContext context)
+        {
+            if (context.StepResult <= TimeSpan.Zero)
+                throw new ArgumentException("StepResult must be positive.", nameof(context));
+
+            var observedTimes = Grid(context.StartTime, context.EndTime, context.StepResult);
+            var forecastTimes = context.ComputeForecast && context.MaxForecast > TimeSpan.Zero
+                ? Grid(context.EndTime + context.StepResult, context.EndTime + context.MaxForecast, context.StepResult)
+                : new List<DateTime>();
+            var forecast = new Forecast(context.EndTime);
+            var inputs = context.RainInputs ?? Array.Empty<RainfallInput>();
+            var areas = context.RainAreas ?? Array.Empty<RainArea>();
+
+            var results = new List<RainfallComputationItems>();
+            var rawRain = new RainfallComputationItems("Raw Rain");
+            var perInput = new List<(Dictionary<DateTime, double>[] Observed, Dictionary<DateTime, double>[] Forecast)>();
+
+            for (int i = 0; i < inputs.Length; i++)
+            {
+                var input = inputs[i];
+                context.Progress?.ReportProgress(i * 100.0 / inputs.Length, input.Name);
+                var items = new RainfallComputationItems(input.Name);
+                var observed = new Dictionary<DateTime, double>[areas.Length];
+                var forecasted = new Dictionary<DateTime, double>[areas.Length];
+                var inputForecast = forecastTimes.Count > 0 ? ForecastValues(input, context.EndTime, forecastTimes) : new Dictionary<DateTime, double>();
+                for (int a = 0; a < areas.Length; a++)
+                {
+                    context.CancellationToken.ThrowIfCancellationRequested();
+                    observed[a] = ObservedValues(input, areas[a], context.StartTime, context.EndTime, observedTimes);
+                    forecasted[a] = inputForecast;
+                    foreach (var (time, value) in observed[a].OrderBy(p => p.Key))
+                        items.Add(areas[a].Id, new DataSample<double>(time, value));
+                    foreach (var (time, value) in forecasted[a].OrderBy(p => p.Key))
+                        items.Add(areas[a].Id, new ForecastDataSample<double>(forecast, new DataSample<double>(time, value)));
+                }
+
+                perInput.Add((observed, forecasted));
+                results.Add(items);
+            }
+
+            for (int a = 0; a < areas.Length; a++)
+            {
+                foreach (var time in observedTimes)
+                    if (FirstValue(perInput.Select(p => p.Observed[a]), time) is double value)
+                        rawRain.Add(areas[a].Id, new DataSample<double>(time, value));
+                foreach (var time in forecastTimes)
+                    if (FirstValue(perInput.Select(p => p.Forecast[a]), time) is double value)
+                        rawRain.Add(areas[a].Id, new ForecastDataSample<double>(forecast, new DataSample<double>(time, value)));
+            }
+
+            results.Add(rawRain);
+
+            if (context.ComputeNetRain)
+            {
+                var netRain = new RainfallComputationItems("NetRain");
+                foreach (var area in areas)
+                    foreach (var sample in rawRain.GetSamples(area.Id))
+                        netRain.Add(area.Id, sample is ForecastDataSample<double> f
+                            ? new ForecastDataSample<double>(f.Forecast, f)
+                            : new DataSample<double>(sample.Time, sample.Value));
+                results.Add(netRain);
+            }
+
+            context.Progress?.ReportProgress(100);
+            return results;
+        }
+
+        static List<DateTime> Grid(DateTime start, DateTime end, TimeSpan step)
+        {
+            var times = new List<DateTime>();
+            for (var t = start; t <= end; t += step)
+                times.Add(t);
+            return times;
+        }
+
+        static double? FirstValue(IEnumerable<Dictionary<DateTime, double>> values, DateTime time)
+        {
+            foreach (var byTime in values)
+                if (byTime.TryGetValue(time, out var value))
+                    return value;
+            return null;
+        }
+
+        static Dictionary<DateTime, double> ObservedValues(RainfallInput input, RainArea area, DateTime start, DateTime end, List<DateTime> times)
+        {
+            var values = new Dictionary<DateTime, double>();
+            switch (input)
+            {
+                case PluviometerRainfallInput:
+                    var gauges = area.GetAttachedProperty<RainSetting>()?.Pluviometers?.Where(g => g?.PrecipitationTimeSeries != null).ToArray()
+                                 ?? Array.Empty<RainGauge>();
+                    var gaugeSamples = gauges.SelectMany(g => g.PrecipitationTimeSeries.GetDataSamples(start, end))
+                        .Where(s => s.IsValidAndNotMissing()).ToLookup(s => s.Time);
+                    foreach (var time in times)
+                        if (gaugeSamples.Contains(time))
+                            values[time] = gaugeSamples[time].Average(s => s.Value);
+                    break;
+                case MeteoModelRainfallInput meteo when meteo.ScalarTimeSeries != null:
+                    AddOnGrid(values, meteo.ScalarTimeSeries.GetDataSamples(start, end), times);
+                    break;
+                case SpatialRainfallInput spatial when spatial.SpatialTimeSeries != null:
+                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetDataSamples<SpatialField>(start, end), times);
+                    break;
+            }
+
+            return values;
+        }
+
+        static Dictionary<DateTime, double> ForecastValues(RainfallInput input, DateTime issueLimit, List<DateTime> times)
+        {
+            var values = new Dictionary<DateTime, double>();
+            switch (input)
+            {
+                case MeteoModelRainfallInput meteo when meteo.ScalarTimeSeries != null:
+                    var newest = meteo.ScalarTimeSeries.GetAllForecastTimes(DateTime.MinValue, issueLimit).OrderBy(t => t).LastOrDefault();
+                    if (newest != default)
+                        AddOnGrid(values, meteo.ScalarTimeSeries.GetForecastDataSamples(newest), times);
+                    break;
+                case SpatialRainfallInput spatial when spatial.SpatialTimeSeries != null:
+                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetBestDataSamples(times[0], times[^1], false), times);
+                    break;
+            }
+
+            return values;
+        }
+
+        static void AddOnGrid(Dictionary<DateTime, double> values, IEnumerable<DataSample<double>> samples, List<DateTime> times)
+        {
+            var grid = new HashSet<DateTime>(times);
+            foreach (var sample in samples.Where(s => grid.Contains(s.Time) && s.IsValidAndNotMissing()))
+                values[sample.Time] = sample.Value;
+        }
+
+        static void AddFieldsOnGrid(Dictionary<DateTime, double> values, IEnumerable<DataSample<SpatialField>> samples, List<DateTime> times)
+        {
+            var grid = new HashSet<DateTime>(times);
+            foreach (var sample in samples.Where(s => grid.Contains(s.Time) && s.IsValidAndNotMissing()))
+                if (FieldMean(sample.Value) is double mean)
+                    values[sample.Time] = mean;
+        }
+
+        static double? FieldMean(SpatialField field)
+        {
+            if (field is not SpatialField<double?> cells)
+                return null;
+            double sum = 0;
+            int count = 0;
+            for (int column = 0; column < cells.Columns; column++)
+                for (int row = 0; row < cells.Rows; row++)
+                    if (cells[column, row] is double value)
+                    {
+                        sum += value;
+                        count++;
+                    }
+
+            return count == 0 ? null : sum / count;
+        }
+    }
+}
+
+namespace FendaVia.Influx.OfflineSimulation
+{
+    public interface IOfflineSimulationExecutionContext : IInfluxTaskExecutionContext
+    {
+        bool SingleStepMode { get; }
+        DateTime StartTime { get; }
+        DateTime EndTime { get; }
+    }
+
+    public interface IOfflineSimulationTask
+    {
+        void ExecuteOffline(IOfflineSimulationExecutionContext context);
+    }
+
+    public class OfflineSimulationExecutionContext : TaskExecutionContext, IOfflineSimulationExecutionContext
+    {
+        public bool SingleStepMode { get; set; }
+        public DateTime StartTime { get; set; }
+        public DateTime EndTime { get; set; }
+    }
+}

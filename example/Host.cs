@@ -96,14 +96,16 @@ public class Host
     };
 
     /// <summary>Runs the task and returns the series that it saved into, with the time range of each save.</summary>
-    public List<(ITimeSeriesBase Series, DateTime Start, DateTime End)> Run(IScheduledTask task, TaskExecutionContext context)
+    public List<(ITimeSeriesBase Series, DateTime Start, DateTime End)> Run(IScheduledTask task, TaskExecutionContext context) => Capture(() => task.Execute(context));
+
+    public static List<(ITimeSeriesBase Series, DateTime Start, DateTime End)> Capture(Action action)
     {
         var saved = new List<(ITimeSeriesBase, DateTime, DateTime)>();
         void Record(ITimeSeriesBase series, DateTime start, DateTime end) => saved.Add((series, start, end));
         TimeSeriesBase.DataChanged += Record;
         try
         {
-            task.Execute(context);
+            action();
         }
         finally
         {

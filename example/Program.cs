@@ -245,22 +245,7 @@ public static class Program
             StartTime = Utc(args[1]), EndTime = Utc(args[2]), SingleStepMode = args.Contains("--single-step"), CurrentTime = Utc(args[2]),
             EntityStore = host.Store, ServiceProvider = host.Provider, ModelExecutionRepository = host.Executions, ComputeDispatcherFactory = host.Dispatchers
         };
-        Execute(host, args[0], () =>
-        {
-            var saved = new List<(ITimeSeriesBase, DateTime, DateTime)>();
-            void Record(ITimeSeriesBase s, DateTime a, DateTime b) => saved.Add((s, a, b));
-            TimeSeriesBase.DataChanged += Record;
-            try
-            {
-                task.ExecuteOffline(context);
-            }
-            finally
-            {
-                TimeSeriesBase.DataChanged -= Record;
-            }
-
-            return saved;
-        });
+        Execute(host, args[0], () => Host.Capture(() => task.ExecuteOffline(context)));
     }
 
     /// <summary>events read AREA FROM TO | create AREA TIME | reset ID | delete ID; AREA is a name or an id.</summary>

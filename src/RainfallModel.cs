@@ -522,9 +522,7 @@ namespace FendaVia.Influx.Hydrology
             // record, and Hindcast is the span back to the earliest start.
             DateTime now = items.Max(e => e.EndTime);
             DateTime minDate = items.Min(e => e.StartTime);
-            // The result of this call is not used. ComputeForecast below is taken from
-            // DisableForecastRecompute alone.
-            ShouldComputeForecast(context, trackerChangeSet);
+            bool computeForecast = ShouldComputeForecast(context, trackerChangeSet);
 
             var modelExecution = context.ModelExecutionRepository.CreateNewModelExecution<RainfallModelExecution>(this, Name, now);
             modelExecution.Hindcast = now - minDate;
@@ -575,7 +573,7 @@ namespace FendaVia.Influx.Hydrology
                         RainAreas = exportAreas,
                         RainInputs = Inputs.ToArray(),
                         MaxForecast = RawRainForecast,
-                        ComputeForecast = !DisableForecastRecompute,
+                        ComputeForecast = computeForecast,
                         ComputeNetRain = isNetRainEnabled,
                         Progress = intervalProgress,
                         StepResult = ResultStep,

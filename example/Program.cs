@@ -5,6 +5,7 @@ using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx;
 using FendaVia.Influx.Client;
 using FendaVia.Influx.Configuration;
+using FendaVia.Influx.Execution;
 using FendaVia.Influx.Execution.TasksManagement;
 using FendaVia.Influx.Hierarchies;
 using FendaVia.Influx.Hydrology;
@@ -175,6 +176,7 @@ public static class Program
     {
         var before = host.Executions.Records.Select(r => r.Id).DefaultIfEmpty().Max();
         var saved = new List<(ITimeSeriesBase Series, DateTime Start, DateTime End)>();
+        var started = DateTime.UtcNow;
         Console.WriteLine($"== {name}");
         try
         {
@@ -186,8 +188,11 @@ public static class Program
         }
 
         foreach (var r in host.Executions.Records.Where(r => r.Id > before))
+        {
             Console.WriteLine($"execution #{r.Id} forecast time {r.ForecastTime:u}, hindcast {r.Hindcast}, forecast {r.Forecast}, " +
                               $"{(r.Success == true ? "success" : "failed: " + r.Errors?.Split('\n')[0])} {r.ExtraInformation}");
+            PrintRunFiles(host, r, started);
+        }
         PrintEvents(host, saved.Select(s => s.Series));
         foreach (var group in saved.GroupBy(s => s.Series))
         {
@@ -195,6 +200,22 @@ public static class Program
                 continue;
             var samples = series.GetBestDataSamples(group.Min(s => s.Start), group.Max(s => s.End), false);
             Console.WriteLine($"{Owner(host, series)}: {string.Join(" ", samples.Select(s => $"{s.Time:MM-dd HH:mm}={s.Value:0.###}{(s.IsForecast() ? "f" : "")}"))}");
+        }
+    }
+
+    /// <summary>Files that the execution wrote in its run directory during this run, with their first lines.</summary>
+    static void PrintRunFiles(Host host, ModelExecutionRecord record, DateTime started)
+    {
+        var execution = (ModelExecution)Activator.CreateInstance(record.Type, true)!;
+        execution.Id = record.Id;
+        execution.Model = host.Store.First(e => e.Id == record.ModelId);
+        if (!Directory.Exists(execution.RunDirectory))
+            return;
+        foreach (var file in Directory.GetFiles(execution.RunDirectory).Where(f => File.GetLastWriteTimeUtc(f) >= started.AddSeconds(-1)).Order())
+        {
+            Console.WriteLine($"file {file}");
+            foreach (var line in File.ReadLines(file).Take(10))
+                Console.WriteLine($"  {line}");
         }
     }
 

@@ -138,24 +138,24 @@ public class OldRainfallTests
         Assert.Equal(used ? 2 : 0, Samples(Output(host, "SC1").RadarRainTimeSeries).Count);
     }
 
-    [Fact]
-    public void NetRainTurnsWetAtInitialLoosesAndDryAtOrBelowDryWeatherThresholdAndKeepsItsStateBetween()
+    // SC2 raw rain 0.9, 1.8, 2.4, 1.5, 0.6 from 10:10; with a 5 min window the sum is the step before.
+    // Row 1: 1.8 between the thresholds keeps it dry (loss 0.2), 1.5 keeps it wet (0.6 kept).
+    // Row 2: 2.4 at InitialLooses makes it wet, 1.5 at DryWeatherThreshold makes it dry again (loss 0.9 > 0.6).
+    [Theory]
+    [InlineData(2.0, 0.9, new[] { 0, 0.7, 2.2, 1.5, 0.6 })]
+    [InlineData(2.4, 1.5, new[] { 0, 0.3, 1.8, 1.5, 0 })]
+    public void NetRainTurnsWetAtInitialLoosesAndDryAtOrBelowDryWeatherThresholdAndKeepsItsStateBetween(double initialLooses, double dryWeatherThreshold, double[] expected)
     {
         var host = TestHost.Start(NoRadar);
         var sc2 = Output(host, "SC2");
         sc2.DetectionWindowDuration = TimeSpan.FromMinutes(5);
-        sc2.InitialLooses = 2.0;
-        sc2.DryWeatherThreshold = 0.9;
+        sc2.InitialLooses = initialLooses;
+        sc2.DryWeatherThreshold = dryWeatherThreshold;
 
         Run(host, T(10, 50));
 
-        // Raw 0.9, 1.8, 2.4, 1.5, 0.6; the window is the step before.
         var net = Samples(sc2.NetRainTimeSeries);
-        Assert.Equal(0.0, net[T(10, 10)].Value); // dry, loss 2
-        Assert.Equal(0.7, net[T(10, 15)].Value); // 0.9 at threshold: dry, loss 1.1
-        Assert.Equal(2.2, net[T(10, 20)].Value); // 1.8 between: stays dry, loss 0.2
-        Assert.Equal(1.5, net[T(10, 25)].Value); // 2.4 at or above InitialLooses: wet
-        Assert.Equal(0.6, net[T(10, 30)].Value); // 1.5 between: stays wet
+        Assert.Equal(expected, Enumerable.Range(0, 5).Select(i => net[T(10, 10 + (5 * i))].Value));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
 using FendaVia.Em2s;
@@ -33,6 +34,8 @@ public static class Program
             return 2;
         }
 
+        if (args[1] == "run")
+            TraceSource.Initializing += (_, e) => e.TraceSource.Listeners.Add(new TraceErrors());
         var host = Host.Start(args[0]);
         var rest = args.Skip(2).ToArray();
         switch (args[1])
@@ -146,7 +149,7 @@ public static class Program
         }
     }
 
-    /// <summary>run NAME [--add SERIES TIME VALUE] [--manual field=value ...] TIME [TIME ...]: each TIME is one run.</summary>
+    /// <summary>run NAME [--add SERIES TIME VALUE] [--import FILE] [--manual field=value ...] TIME [TIME ...]: each TIME is one run.</summary>
     static void Run(Host host, string[] args)
     {
         var task = host.FindTask(args[0]);
@@ -160,6 +163,8 @@ public static class Program
                 ((ScalarTimeSeries)host.Scenario.Series[args[i + 1]]).SaveDataSamples([new DataSample<double>(Utc(args[i + 2]), double.Parse(args[i + 3], CultureInfo.InvariantCulture))]);
                 i += 3;
             }
+            else if (args[i] == "--import")
+                Import(host, args[0], args[++i]);
             else if (args[i].Contains('=') && parameters != null)
             {
                 var (field, value) = (args[i][..args[i].IndexOf('=')], args[i][(args[i].IndexOf('=') + 1)..]);
@@ -316,5 +321,19 @@ public static class Program
         var app = builder.Build();
         app.MapControllers();
         return app;
+    }
+
+    /// <summary>Prints the first line of each warning or error that the modules trace during a run.</summary>
+    sealed class TraceErrors : TraceListener
+    {
+        public override void Write(string message) { }
+
+        public override void WriteLine(string message) { }
+
+        public override void TraceEvent(TraceEventCache cache, string source, TraceEventType type, int id, string message)
+        {
+            if (type <= TraceEventType.Warning)
+                Console.WriteLine($"trace {type}: {message?.Split('\n')[0]}");
+        }
     }
 }

@@ -92,8 +92,9 @@ internal class HydrologyTask
                 .OrderBy(m => m.Id).LastOrDefault();
             if (previousRun != null)
             {
-                // Use hotstart time
-                startTime = previousRun.HotStartupTime;
+                // The stored state already includes the step at the hotstart time, so the run
+                // resumes with the step after it.
+                startTime = previousRun.HotStartupTime + this.model.TimeStep;
             }
         }
 

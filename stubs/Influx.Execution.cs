@@ -194,12 +194,13 @@ namespace FendaVia.Influx.Execution
         }
     }
 
-    public class ModelExecutionCriteria(EntityBase model, DateTime startTime, DateTime endTime, bool flag = false)
+    /// <summary>The model's executions with a forecast time in [start, end]; successfulOnly leaves out failed or unfinished ones.</summary>
+    public class ModelExecutionCriteria(EntityBase model, DateTime startTime, DateTime endTime, bool successfulOnly = false)
     {
         public EntityBase Model { get; } = model;
         public DateTime StartTime { get; } = startTime;
         public DateTime EndTime { get; } = endTime;
-        public bool Flag { get; } = flag;
+        public bool SuccessfulOnly { get; } = successfulOnly;
     }
 
     public interface IModelExecutionRepository
@@ -254,7 +255,7 @@ namespace FendaVia.Influx.Execution
             List<ModelExecutionRecord> found;
             lock (records)
                 found = records.Where(r => typeof(T).IsAssignableFrom(r.Type) && r.ModelId == criteria.Model.Id &&
-                                           r.ForecastTime >= criteria.StartTime && r.ForecastTime <= criteria.EndTime).ToList();
+                                           r.ForecastTime >= criteria.StartTime && r.ForecastTime <= criteria.EndTime && (!criteria.SuccessfulOnly || r.Success == true)).ToList();
             return found.Select(r =>
             {
                 var execution = new T

@@ -63,7 +63,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
         }
 
         public void Execute() {
-            var timeOfForecast = context.CurrentTime.RoundDate(this.model.InfluxScheduler.Period.TimeSpan);
+            var timeOfForecast = (runOptions != null ? runOptions.TimeOfForecast : context.CurrentTime).RoundDate(this.model.InfluxScheduler.Period.TimeSpan);
             var startingRunCriteria = new ModelExecutionCriteria(model, timeOfForecast, timeOfForecast, true);
 
             // A startup task skips the run if an execution already exists at this forecast time.

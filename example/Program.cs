@@ -146,7 +146,7 @@ public static class Program
         }
     }
 
-    /// <summary>run NAME [--add SERIES TIME VALUE] [--manual field=value ...] TIME [TIME ...]: each TIME is one run.</summary>
+    /// <summary>run NAME [--add SERIES TIME VALUE] [--manual field=value ...] TIME [TIME ...] [events ...]: each TIME is one run; "events" ends the runs with the events command.</summary>
     static void Run(Host host, string[] args)
     {
         var task = host.FindTask(args[0]);
@@ -165,6 +165,11 @@ public static class Program
                 var (field, value) = (args[i][..args[i].IndexOf('=')], args[i][(args[i].IndexOf('=') + 1)..]);
                 var property = parameters.GetType().GetProperty(field) ?? throw new ArgumentException($"no field {field}");
                 property.SetValue(parameters, property.PropertyType == typeof(DateTime) ? Utc(value) : Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
+            }
+            else if (args[i] == "events")
+            {
+                Events(host, args[(i + 1)..]);
+                return;
             }
             else
                 Execute(host, args[0], () => host.Run(task, host.CreateContext(Utc(args[i]), parameters)));
@@ -263,7 +268,7 @@ public static class Program
         });
     }
 
-    /// <summary>events read AREA FROM TO | create AREA TIME | reset ID | delete ID; AREA is a name or an id.</summary>
+    /// <summary>events read AREA FROM TO | create AREA TIME | reset ID | delete ID, one after another; AREA is a name or an id.</summary>
     static void Events(Host host, string[] args)
     {
         var manager = host.Provider.GetRequiredService<IRainEventManager>();
@@ -286,11 +291,25 @@ public static class Program
                     manager.Delete([long.Parse(args[1], CultureInfo.InvariantCulture)]);
                     break;
             }
+
+            if (args[0] is "reset" or "delete")
+            {
+                var found = manager.Read(new RainEventQuery(long.Parse(args[1], CultureInfo.InvariantCulture)));
+                foreach (var e in found)
+                    PrintEvent(host.Store.First(a => a.Id == e.EntityId).Name, e);
+                if (found.Length == 0)
+                    Console.WriteLine($"no event #{args[1]}");
+            }
         }
         catch (ArgumentException e)
         {
             Console.WriteLine($"refused: {e.GetType().Name}: {e.Message}");
         }
+
+        // Further actions follow on the same command line, e.g. "create R1 TIME read R1 FROM TO".
+        var used = args[0] switch { "read" => 4, "create" => 3, _ => 2 };
+        if (args.Length > used)
+            Events(host, args[used..]);
     }
 
     /// <summary>serve URL [TASK TIME ...]: runs the given tasks first, then serves the modules' web API on URL until stopped.</summary>

@@ -146,7 +146,7 @@ public static class Program
         }
     }
 
-    /// <summary>run NAME [--add SERIES TIME VALUE] [--manual field=value ...] TIME [TIME ...] [events ...]: each TIME is one run; "events" ends the runs with the events command.</summary>
+    /// <summary>run NAME [--add SERIES TIME VALUE] [--manual field=value ...] TIME [TIME ...]: each TIME is one run.</summary>
     static void Run(Host host, string[] args)
     {
         var task = host.FindTask(args[0]);
@@ -168,6 +168,7 @@ public static class Program
             }
             else if (args[i] == "events")
             {
+                // The rest of the line is an events command over this host, e.g. "... TIME events read AREA FROM TO".
                 Events(host, args[(i + 1)..]);
                 return;
             }

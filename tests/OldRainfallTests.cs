@@ -89,13 +89,14 @@ public class OldRainfallTests
     }
 
     [Fact]
-    public void ManualRunTakesItsHindcastInMinutesAndALaterRunRestartsFromTheLastOneMinusHindcastOffset()
+    public void ManualRunTakesItsForecastTimeAndHindcastInMinutesAndALaterRunRestartsFromTheLastOneMinusHindcastOffset()
     {
         var host = TestHost.Start(NoRadar);
 
-        var manual = Run(host, T(10, 50), new OldRainfallRunUserParameters { TimeOfForecast = T(10, 50), HindcastMinutes = 30 });
+        var manual = Run(host, T(12, 0), new OldRainfallRunUserParameters { TimeOfForecast = T(10, 50), HindcastMinutes = 30 });
         var next = Run(host, T(11, 0));
 
+        Assert.Equal(T(10, 50), manual.ForecastTime);
         Assert.Equal(TimeSpan.FromMinutes(30), manual.Hindcast);
         Assert.Equal(T(10, 20), Samples(Output(host, "SC1").NetRainTimeSeries).Keys.Min());
         Assert.Equal(TimeSpan.FromMinutes(20), next.Hindcast);

@@ -1383,7 +1383,7 @@ namespace FendaVia.Influx.Hydrology {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} rain events found during the period {1} &quot;{2:MMMM dd. yyyy hh:mm}&quot; - &quot;{3:MMMM dd. yyyy hh:mm}&quot;. Searched from pluviometers data between {4} and {5} kms of assigned sub-watersheds.
+        ///   Looks up a localized string similar to {0} rain events found during the period &quot;{1:MMMM dd. yyyy hh:mm}&quot; - &quot;{2:MMMM dd. yyyy hh:mm}&quot;.
         /// </summary>
         internal static string RainEventsFound {
             get {

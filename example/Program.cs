@@ -293,11 +293,11 @@ public static class Program
         }
     }
 
-    /// <summary>serve URL [TASK TIME ...]: runs the given tasks first, then serves the modules' web API on URL until stopped.</summary>
+    /// <summary>serve URL [NAME [--add ...] [--manual field=value ...] TIME ...]: runs the task first as run does, then serves the modules' web API on URL until stopped.</summary>
     static void Serve(Host host, string[] args)
     {
-        for (var i = 1; i + 1 < args.Length; i += 2)
-            Execute(host, args[i], () => host.Run(host.FindTask(args[i]), host.CreateContext(Utc(args[i + 1]))));
+        if (args.Length > 1)
+            Run(host, args[1..]);
         var app = CreateWebApplication(host, args[0]);
         app.Run();
     }

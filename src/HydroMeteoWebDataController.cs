@@ -19,8 +19,9 @@ namespace FendaVia.Influx.Hydrology
         private readonly IQuantityService quantityService;
         private readonly IHierarchyService hierarchyService;
         private readonly IRainEventManager rainEventManager;
+        private readonly IHydroMeteoManager hydroMeteoManager;
 
-        public HydroMeteoWebDataController([NotNull] IHierarchyService hierarchyService, [NotNull] IQuantityService quantityService, [NotNull] IRainEventManager rainEventManager)
+        public HydroMeteoWebDataController([NotNull] IHierarchyService hierarchyService, [NotNull] IQuantityService quantityService, [NotNull] IRainEventManager rainEventManager, [NotNull] IHydroMeteoManager hydroMeteoManager)
         {
             ValidationHelper.IsNotNull(quantityService);
             ValidationHelper.IsNotNull(hierarchyService);
@@ -29,6 +30,7 @@ namespace FendaVia.Influx.Hydrology
             this.quantityService = quantityService;
             this.hierarchyService = hierarchyService;
             this.rainEventManager = rainEventManager;
+            this.hydroMeteoManager = hydroMeteoManager;
         }
 
         /// <summary>
@@ -71,6 +73,22 @@ namespace FendaVia.Influx.Hydrology
             }
 
             return clientRainEvents;
+        }
+
+        [HttpPost, Route("rank")]
+        public HydroMeteoClientValues[] GetRankBySubCatchment(HydroMeteoQuery query)
+        {
+            WebServiceValidationHelper.IsNotNull(query, "query");
+            query.Process(hierarchyService);
+            return hydroMeteoManager.ComputeRankBySubCatchment(query);
+        }
+
+        [HttpPost, Route("bias")]
+        public HydroMeteoClientValues[] GetCatchmentBias(HydroMeteoQuery query)
+        {
+            WebServiceValidationHelper.IsNotNull(query, "query");
+            query.Process(hierarchyService);
+            return hydroMeteoManager.ComputeCatchmentBias(query);
         }
     }
 }

@@ -8,6 +8,8 @@ using FendaVia.Influx.Configuration;
 using FendaVia.Influx.Entities;
 using FendaVia.Influx.SpecializedRepositories;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -297,9 +299,17 @@ namespace FendaVia.Influx.Client
         }
     }
 
+    // The controller's complex action parameters bind from the JSON body, as the host's clients send them; an empty body gives null.
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class NewtonsoftJsonConventionAttribute : Attribute
+    public sealed class NewtonsoftJsonConventionAttribute : Attribute, IControllerModelConvention
     {
+        public void Apply(ControllerModel controller)
+        {
+            foreach (var parameter in controller.Actions.SelectMany(a => a.Parameters).Where(p => p.BindingInfo == null && !p.ParameterType.IsValueType && p.ParameterType != typeof(string)))
+            {
+                parameter.BindingInfo = new BindingInfo { BindingSource = BindingSource.Body, EmptyBodyBehavior = EmptyBodyBehavior.Allow };
+            }
+        }
     }
 }
 

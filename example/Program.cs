@@ -298,6 +298,8 @@ public static class Program
     {
         if (args.Length > 1)
             Run(host, args[1..]);
+        foreach (var entity in host.Store)
+            Console.WriteLine($"{entity.GetType().Name} '{entity.Name}' {entity.Id}");
         var app = CreateWebApplication(host, args[0]);
         app.Run();
     }

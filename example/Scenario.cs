@@ -166,8 +166,12 @@ public class Scenario
                 setting.Classification = ReadClassification(classification);
             if (setting.RainfallModel != null)
                 foreach (var input in ((RainfallModel)setting.RainfallModel).Inputs)
-                    area.SetAttachedScalarTimeSeries(FormattableString.Invariant($"{area.Id}_{setting.RainfallModel.Id}_{input.Name}"),
-                        new ScalarTimeSeries { Name = input.Name });
+                {
+                    // "intermediate": {input name: series name} fills an input's stored intermediate series.
+                    var stored = s.TryGetProperty("intermediate", out var intermediate) && intermediate.TryGetProperty(input.Name, out var name) ? (ScalarTimeSeries)Series[name.GetString()] : new ScalarTimeSeries();
+                    stored.Name = input.Name;
+                    area.SetAttachedScalarTimeSeries(FormattableString.Invariant($"{area.Id}_{setting.RainfallModel.Id}_{input.Name}"), stored);
+                }
         }
     }
 

@@ -32,10 +32,10 @@ namespace FendaVia.Influx.Hydrology
             foreach (var key in targetSample.Keys)
             {
                 foreach (var serie in targetSample[key])
-                     offsets.Add(serie.GetForecastStartTime() - key);
+                     offsets.Add(serie.Time - key);
             }
-            // Offsets are measured from sample key to forecast start time and deduplicated; each
-            // distinct offset yields one result group.
+            // Offsets are lead times, from the sample key (forecast start time) to each sample's time,
+            // deduplicated; each distinct offset yields one result group.
             offsets = offsets.Distinct().ToList();
             var maxOffset = offsets.Max();
 
@@ -57,8 +57,7 @@ namespace FendaVia.Influx.Hydrology
                         if (observedSample.ContainsKey(time.Add(offset)))
                         {
                             var observed = observedSample[time.Add(offset)];
-                            // The match is on valid time (issue time plus offset), not on lead
-                            // time as in the bias method.
+                            // The match is on valid time (issue time plus lead time).
                             var forecast = targetSample[time].FirstOrDefault(e => e.Time == time.Add(offset) && e.IsValidAndNotMissing());
                             if (forecast != null && forecast.IsValidAndNotMissing() && observed != null && observed.IsValidAndNotMissing())
                             {
@@ -149,7 +148,7 @@ namespace FendaVia.Influx.Hydrology
                                 // Zero observations are skipped because the relative error would
                                 // divide by zero; such pairs count in no range.
                                 if (observed.Value != 0)
-                                    biases.Add(Math.Abs((forecast.Value - observed.Value) / observed.Value));
+                                    biases.Add(100 * Math.Abs((forecast.Value - observed.Value) / observed.Value));
                             }
                         }
                     }

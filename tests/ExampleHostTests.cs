@@ -69,12 +69,12 @@ public class ExampleHostTests
     }
 
     [Fact]
-    public void MenuProviderBuildsTheRainEventsEntry()
+    public async Task MenuProviderBuildsTheRainEventsEntry()
     {
         var host = TestHost.Start();
         var provider = (MenuProvider)ActivatorUtilities.CreateInstance(host.Provider, host.Features.ShellOptions.Menus.MenuProviderTypes.Single());
 
-        var item = Assert.IsType<MenuItemRouterLink>(Assert.Single(provider.GetMenuItems(new MenuItemBuildContext()).Result));
+        var item = Assert.IsType<MenuItemRouterLink>(Assert.Single(await provider.GetMenuItems(new MenuItemBuildContext())));
 
         Assert.Equal(MenuResources.RAINEVENTS, item.Text.Value);
         Assert.Equal("/rain", item.RouterLink);

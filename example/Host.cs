@@ -36,8 +36,12 @@ public class Host
     public Scenario Scenario;
     public IServiceProvider Provider;
 
+    static readonly string DataRoot = InfluxEnvironment.DataDirectory;
+
     public static Host Start(string scenarioPath)
     {
+        // Each host gets its own data directory, since execution ids, and so run directories, start again at 1.
+        InfluxEnvironment.DataDirectory = Path.Combine(DataRoot, $"host-{Guid.NewGuid():N}");
         var host = new Host();
         host.Hierarchy = new HierarchyService(host.Store);
         var initialization = new RuntimeInitializationContext { Features = host.Features, Services = host.Services };

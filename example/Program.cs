@@ -187,7 +187,6 @@ public static class Program
     {
         var before = host.Executions.Records.Select(r => r.Id).DefaultIfEmpty().Max();
         var saved = new List<(ITimeSeriesBase Series, DateTime Start, DateTime End)>();
-        var started = DateTime.UtcNow;
         Console.WriteLine($"== {name}");
         try
         {
@@ -202,7 +201,7 @@ public static class Program
         {
             Console.WriteLine($"execution #{r.Id} forecast time {r.ForecastTime:u}, hindcast {r.Hindcast}, forecast {r.Forecast}, " +
                               $"{(r.Success == true ? "success" : "failed: " + r.Errors?.Split('\n')[0])} {r.ExtraInformation}");
-            PrintRunFiles(host, r, started);
+            PrintRunFiles(host, r);
         }
         PrintEvents(host, saved.Select(s => s.Series));
         foreach (var group in saved.GroupBy(s => s.Series))
@@ -215,17 +214,17 @@ public static class Program
     }
 
     /// <summary>Files that the execution wrote in its run directory during this run, with their first lines.</summary>
-    static void PrintRunFiles(Host host, ModelExecutionRecord record, DateTime started)
+    static void PrintRunFiles(Host host, ModelExecutionRecord record)
     {
         var execution = (ModelExecution)Activator.CreateInstance(record.Type, true)!;
         execution.Id = record.Id;
         execution.Model = host.Store.First(e => e.Id == record.ModelId);
         if (!Directory.Exists(execution.RunDirectory))
             return;
-        foreach (var file in Directory.GetFiles(execution.RunDirectory).Where(f => File.GetLastWriteTimeUtc(f) >= started.AddSeconds(-1)).Order())
+        foreach (var file in Directory.GetFiles(execution.RunDirectory).Order())
         {
             Console.WriteLine($"file {file}");
-            foreach (var line in File.ReadLines(file).Take(10))
+            foreach (var line in file.EndsWith(".csv") ? File.ReadLines(file).Take(10) : [])
                 Console.WriteLine($"  {line}");
         }
     }

@@ -55,41 +55,25 @@ namespace FendaVia.Influx.Execution
         public void RemoveEntity(EntityBase entity) => remove(entity);
     }
 
-    /// <summary>Records every progress call: messages in Messages, the last percent in Percent.</summary>
+    /// <summary>Records the progress messages; the percentages are not kept.</summary>
     public class TaskProgress
     {
-        public TaskProgress() { }
-        public TaskProgress(string name, double weight) { Name = name; Weight = weight; }
-
-        public string Name { get; }
-        public double Weight { get; } = 1;
-        public double Percent { get; private set; }
-        public bool Ended { get; private set; }
         public List<string> Messages { get; } = new();
         public List<TaskProgress> SubTasks { get; } = new();
 
-        public void ReportProgress(double percent) => Percent = percent;
+        public void ReportProgress(double percent) { }
 
-        public void ReportProgress(double percent, string message)
-        {
-            Percent = percent;
-            Messages.Add(message);
-        }
+        public void ReportProgress(double percent, string message) => Messages.Add(message);
 
-        public void ReportProgress(int current, int total, string message) =>
-            ReportProgress(total == 0 ? 100 : current * 100.0 / total, message);
+        public void ReportProgress(int current, int total, string message) => Messages.Add(message);
 
         public void ReportOperation(string message) => Messages.Add(message);
 
-        public void ReportEnd()
-        {
-            Percent = 100;
-            Ended = true;
-        }
+        public void ReportEnd() { }
 
         public TaskProgress CreateSubTask(string name, double weight)
         {
-            var child = new TaskProgress(name, weight);
+            var child = new TaskProgress();
             SubTasks.Add(child);
             return child;
         }
@@ -109,19 +93,13 @@ namespace FendaVia.Influx.Execution
     }
 
     /// <summary>One recorded Append* call of a ComputeDispatcher.</summary>
-    public record ComputeRequest(string Kind, ScalarTimeSeries TimeSeries, DateTime? StartTime, DateTime? EndTime, int SampleCount, DateTime? ForecastTime)
-    {
-        public override string ToString() =>
-            $"{Kind} '{TimeSeries?.Name}' [{StartTime:u} .. {EndTime:u}] samples={SampleCount}" + (ForecastTime.HasValue ? $" forecast={ForecastTime:u}" : "");
-    }
+    public record ComputeRequest(string Kind, ScalarTimeSeries TimeSeries, DateTime? StartTime, DateTime? EndTime, int SampleCount, DateTime? ForecastTime);
 
     /// <summary>Queues nothing: records each Append* call in Requests.</summary>
-    public class ComputeDispatcher(string name) : IComputeDispatcher
+    public class ComputeDispatcher : IComputeDispatcher
     {
-        public string Name { get; } = name;
         public TimeSpan RealTimeSecurityLimitOffset { get; set; }
         public List<ComputeRequest> Requests { get; } = new();
-        public bool IsDisposed { get; private set; }
 
         void Record(string kind, IEnumerable<DataSample<double>> samples, ScalarTimeSeries timeSeries, DateTime? forecastTime)
         {
@@ -142,7 +120,7 @@ namespace FendaVia.Influx.Execution
         public void AppendForecastCompute(IEnumerable<ForecastDataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries) =>
             Record("Forecast", samples, timeSeries, forecastTime);
 
-        public void Dispose() => IsDisposed = true;
+        public void Dispose() { }
     }
 
     public class ComputeDispatcherFactory : IComputeDispatcherFactory
@@ -151,7 +129,7 @@ namespace FendaVia.Influx.Execution
 
         public IComputeDispatcher Create(string name)
         {
-            var dispatcher = new ComputeDispatcher(name);
+            var dispatcher = new ComputeDispatcher();
             Created.Add(dispatcher);
             return dispatcher;
         }
@@ -213,12 +191,7 @@ namespace FendaVia.Influx.Execution
 
     /// <summary>What ModelExecutionRepository stores for one execution.</summary>
     public record ModelExecutionRecord(Type Type, Guid ModelId, long Id, string Name, DateTime ForecastTime, TimeSpan Hindcast, TimeSpan Forecast,
-        string Errors, bool? Success, DateTime? EndTime, XElement ExtraInformation)
-    {
-        public override string ToString() =>
-            $"{Type.Name} #{Id} model={ModelId} tof={ForecastTime:u} hindcast={Hindcast} forecast={Forecast} success={Success?.ToString() ?? "-"} extra={ExtraInformation}" +
-            (string.IsNullOrEmpty(Errors) ? "" : $" errors={Errors.Split('\n')[0]}");
-    }
+        string Errors, bool? Success, DateTime? EndTime, XElement ExtraInformation);
 
     /// <summary>In-memory execution store; Records lists what was saved.</summary>
     public class ModelExecutionRepository : IModelExecutionRepository

@@ -33,8 +33,6 @@ namespace FendaVia.Influx.Rainfall.Execution
     {
         public DateTime? Start { get; set; } = start;
         public DateTime? End { get; set; } = end;
-
-        public override string ToString() => $"{Start:u} - {End:u}";
     }
 
     public class RainfallInputComputation(RainfallInput input, IEnumerable<AreaComputeInformation> computeInformations, DateTime startTime, DateTime endTime)
@@ -95,9 +93,6 @@ namespace FendaVia.Influx.Rainfall.Execution
     {
         public IEnumerable<RainfallComputationItems> ComputeRainfall(RainfallComputationContext context)
         {
-            if (context.StepResult <= TimeSpan.Zero)
-                throw new ArgumentException("StepResult must be positive.", nameof(context));
-
             var observedTimes = Grid(context.StartTime, context.EndTime, context.StepResult);
             var forecastTimes = context.ComputeForecast && context.MaxForecast > TimeSpan.Zero
                 ? Grid(context.EndTime + context.StepResult, context.EndTime + context.MaxForecast, context.StepResult)
@@ -150,9 +145,7 @@ namespace FendaVia.Influx.Rainfall.Execution
                 var netRain = new RainfallComputationItems("NetRain");
                 foreach (var area in areas)
                     foreach (var sample in rawRain.GetSamples(area.Id))
-                        netRain.Add(area.Id, sample is ForecastDataSample<double> f
-                            ? new ForecastDataSample<double>(f.Forecast, f)
-                            : new DataSample<double>(sample.Time, sample.Value));
+                        netRain.Add(area.Id, sample);
                 results.Add(netRain);
             }
 

@@ -116,14 +116,9 @@ namespace FendaVia.Influx.Hierarchies
     {
         private readonly Func<IEnumerable<EntityBase>> entities;
 
-        public HierarchyService(Func<IEnumerable<EntityBase>> entities)
-        {
-            this.entities = entities ?? throw new ArgumentNullException(nameof(entities));
-        }
-
         public HierarchyService(IEntityStore store)
-            : this(() => store.Entities)
         {
+            entities = () => store.Entities;
         }
 
         public Dictionary<string, List<IHierarchyBuilderExtender>> Extenders { get; } = new Dictionary<string, List<IHierarchyBuilderExtender>>();
@@ -425,18 +420,6 @@ namespace FendaVia.Influx.SpecializedRepositories
         public List<ReturnPeriod> Accumulations { get; set; } = new List<ReturnPeriod>();
 
         public List<RainType> Types { get; set; } = new List<RainType>();
-
-        internal RainEvent Copy()
-        {
-            var copy = (RainEvent)MemberwiseClone();
-            copy.ReturnPeriod = Copy(ReturnPeriod);
-            copy.Accumulations = Accumulations?.Select(Copy).ToList();
-            copy.Types = Types?.ToList();
-            return copy;
-        }
-
-        private static ReturnPeriod Copy(ReturnPeriod r) =>
-            r == null ? null : new ReturnPeriod { AccumulationPeriod = r.AccumulationPeriod, Accumulation = r.Accumulation, Label = r.Label };
     }
 
     // By event id; by entity and [StartTime, EndTime] window; or by entity and an EndTime bound only.
@@ -477,7 +460,7 @@ namespace FendaVia.Influx.SpecializedRepositories
         void DeleteRainEvent(long id);
     }
 
-    // In memory; stores and returns copies, so only SaveRainEvent changes what is stored.
+    // In memory, like the host's rain-event table.
     public class RainEventRepository : IRainEventRepository
     {
         private readonly object sync = new object();
@@ -498,7 +481,7 @@ namespace FendaVia.Influx.SpecializedRepositories
                     lastId = Math.Max(lastId, rainEvent.Id);
                 }
 
-                events[rainEvent.Id] = rainEvent.Copy();
+                events[rainEvent.Id] = rainEvent;
             }
         }
 
@@ -528,7 +511,7 @@ namespace FendaVia.Influx.SpecializedRepositories
                     result = result.Where(e => e.EndTime == null || e.EndTime.Value >= query.StartTime.Value);
                 }
 
-                return result.OrderBy(e => e.StartTime).ThenBy(e => e.Id).Select(e => e.Copy()).ToList();
+                return result.OrderBy(e => e.StartTime).ThenBy(e => e.Id).ToList();
             }
         }
 

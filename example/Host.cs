@@ -99,7 +99,7 @@ public class Host
         Parameters = parameters
     };
 
-    /// <summary>Runs the task and returns the series that it saved into, with the time range of each save.</summary>
+    /// <summary>Runs the task and returns the series that it saved into, with the time range of each save (on failure, in the exception's Data[nameof(Capture)]).</summary>
     public List<(ITimeSeriesBase Series, DateTime Start, DateTime End)> Run(IScheduledTask task, TaskExecutionContext context) => Capture(() => task.Execute(context));
 
     public static List<(ITimeSeriesBase Series, DateTime Start, DateTime End)> Capture(Action action)
@@ -110,6 +110,11 @@ public class Host
         try
         {
             action();
+        }
+        catch (Exception e)
+        {
+            e.Data[nameof(Capture)] = saved;
+            throw;
         }
         finally
         {

@@ -195,6 +195,7 @@ public static class Program
         catch (Exception e)
         {
             Console.WriteLine($"failed: {e.GetType().Name}: {e.Message}");
+            saved = e.Data[nameof(Host.Capture)] as List<(ITimeSeriesBase, DateTime, DateTime)> ?? saved;
         }
 
         foreach (var r in host.Executions.Records.Where(r => r.Id > before))

@@ -59,7 +59,7 @@ namespace FendaVia.Em2s.Execution
     /// Records, per owner, the time ranges saved on its registered series (from TimeSeriesBase.DataChanged) since registration.
     /// GetChanges merges them per series; CommitChangeSet removes exactly the ranges a change set contained.
     /// </summary>
-    public class TimeSeriesTrackerManager : ITimeSeriesTrackerManager, IDisposable
+    public class TimeSeriesTrackerManager : ITimeSeriesTrackerManager
     {
         sealed class Pending(ITimeSeriesBase series, DateTime start, DateTime end)
         {
@@ -78,8 +78,6 @@ namespace FendaVia.Em2s.Execution
         readonly Dictionary<Guid, Owner> owners = new();
 
         public TimeSeriesTrackerManager() => TimeSeriesBase.DataChanged += OnDataChanged;
-
-        public void Dispose() => TimeSeriesBase.DataChanged -= OnDataChanged;
 
         /// <summary>The registered series of each owner.</summary>
         public IReadOnlyDictionary<Guid, ITimeSeriesBase[]> Registrations
@@ -189,11 +187,17 @@ namespace FendaVia.Em2s.Configuration
         Equal
     }
 
-    public class ObjectPropertyCriteria(string property, ObjectPropertyOperatorCriteria @operator, object value)
+    public class ObjectPropertyCriteria
     {
-        public string Property { get; } = property;
-        public ObjectPropertyOperatorCriteria Operator { get; } = @operator;
-        public object Value { get; } = value;
+        // Only Equal exists, so the operator is not kept.
+        public ObjectPropertyCriteria(string property, ObjectPropertyOperatorCriteria @operator, object value)
+        {
+            Property = property;
+            Value = value;
+        }
+
+        public string Property { get; }
+        public object Value { get; }
     }
 
     public class ObjectCriteria

@@ -186,9 +186,11 @@ namespace FendaVia.Em2s.TimeSeries
         public void Save(IEnumerable<DataSample<SpatialField>> samples, DateTime? timeOfForecast = null) => Store(samples, timeOfForecast);
     }
 
-    public class ScalarTimeSeriesReference(bool embedded)
+    public class ScalarTimeSeriesReference
     {
-        public bool Embedded { get; } = embedded;
+        public ScalarTimeSeriesReference(bool embedded)
+        {
+        }
 
         public ScalarTimeSeries Instance { get; set; }
 

@@ -223,7 +223,7 @@ namespace FendaVia.Influx.Entities
         public ScalarTimeSeries NetRainTimeSeries { get; set; } = new ScalarTimeSeries { Name = "Net rain" };
     }
 
-    public abstract class HydrologyModel<TOutput> : InfluxEntity
+    public abstract class HydrologyModel<TOutput> : InfluxEntity, IModelWithFaultTimeSeries
         where TOutput : HydrologyModelOutput, new()
     {
         public Catchment Catchment { get; set; }

@@ -92,47 +92,31 @@ namespace FendaVia.Influx.Execution
         void AppendForecastCompute(IEnumerable<ForecastDataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries);
     }
 
-    /// <summary>One recorded Append* call of a ComputeDispatcher.</summary>
-    public record ComputeRequest(string Kind, ScalarTimeSeries TimeSeries, DateTime? StartTime, DateTime? EndTime, int SampleCount, DateTime? ForecastTime);
-
-    /// <summary>Queues nothing: records each Append* call in Requests.</summary>
+    /// <summary>Queues nothing: this project has no computations depending on the series.</summary>
     public class ComputeDispatcher : IComputeDispatcher
     {
         public TimeSpan RealTimeSecurityLimitOffset { get; set; }
-        public List<ComputeRequest> Requests { get; } = new();
 
-        void Record(string kind, IEnumerable<DataSample<double>> samples, ScalarTimeSeries timeSeries, DateTime? forecastTime)
-        {
-            var list = samples?.ToList() ?? new List<DataSample<double>>();
-            Requests.Add(new ComputeRequest(kind, timeSeries, list.Count > 0 ? list.Min(s => s.Time) : null,
-                list.Count > 0 ? list.Max(s => s.Time) : null, list.Count, forecastTime));
-        }
+        public void AppendObservedAndForecastCompute(IEnumerable<DataSample<double>> samples, DateTime timeOfForecast, ScalarTimeSeries timeSeries) { }
 
-        public void AppendObservedAndForecastCompute(IEnumerable<DataSample<double>> samples, DateTime timeOfForecast, ScalarTimeSeries timeSeries) =>
-            Record("ObservedAndForecast", samples, timeSeries, timeOfForecast);
+        public void AppendObservedCompute(IEnumerable<DataSample<double>> samples, ScalarTimeSeries timeSeries) { }
 
-        public void AppendObservedCompute(IEnumerable<DataSample<double>> samples, ScalarTimeSeries timeSeries) =>
-            Record("Observed", samples, timeSeries, null);
+        public void AppendObservedCompute(DateTime startTime, DateTime endTime, ScalarTimeSeries timeSeries) { }
 
-        public void AppendObservedCompute(DateTime startTime, DateTime endTime, ScalarTimeSeries timeSeries) =>
-            Requests.Add(new ComputeRequest("Observed", timeSeries, startTime, endTime, 0, null));
-
-        public void AppendForecastCompute(IEnumerable<ForecastDataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries) =>
-            Record("Forecast", samples, timeSeries, forecastTime);
+        public void AppendForecastCompute(IEnumerable<ForecastDataSample<double>> samples, DateTime forecastTime, ScalarTimeSeries timeSeries) { }
 
         public void Dispose() { }
     }
 
     public class ComputeDispatcherFactory : IComputeDispatcherFactory
     {
-        public List<ComputeDispatcher> Created { get; } = new();
+        public IComputeDispatcher Create(string name) => new ComputeDispatcher();
+    }
 
-        public IComputeDispatcher Create(string name)
-        {
-            var dispatcher = new ComputeDispatcher();
-            Created.Add(dispatcher);
-            return dispatcher;
-        }
+    // A model with a fault series: the rainfall and hydrology model bases.
+    internal interface IModelWithFaultTimeSeries
+    {
+        void SaveModelFaultTimeSeries(DateTime time, bool isFaulted = false, IComputeDispatcherFactory computeDispatcherFactory = null);
     }
 
     public abstract class ModelExecution
@@ -327,9 +311,21 @@ namespace FendaVia.Influx.Execution.TasksManagement
 
     public static class TaskExecutionHelper
     {
+        /// <summary>Runs body, then saves the model's fault series at the context's time: 0 when body returns, 1 when it throws (then rethrows).</summary>
         public static void ExecuteModelAndSaveExecutionAndFaultTimeSeries(EntityBase model, IInfluxTaskExecutionContext context, Action<IInfluxTaskExecutionContext> body)
         {
-            body(context);
+            var faultModel = model as IModelWithFaultTimeSeries;
+            try
+            {
+                body(context);
+            }
+            catch
+            {
+                faultModel?.SaveModelFaultTimeSeries(context.CurrentTime, true, context.ComputeDispatcherFactory);
+                throw;
+            }
+
+            faultModel?.SaveModelFaultTimeSeries(context.CurrentTime, false, context.ComputeDispatcherFactory);
         }
     }
 }

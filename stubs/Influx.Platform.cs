@@ -166,13 +166,10 @@ namespace FendaVia.Influx.Client
 
     public class Quantity
     {
-        public Quantity(string name, string unit)
+        public Quantity(string unit)
         {
-            Name = name;
             Unit = unit;
         }
-
-        public string Name { get; }
 
         public string Unit { get; }
     }
@@ -186,9 +183,9 @@ namespace FendaVia.Influx.Client
     {
         public Dictionary<string, Quantity> Quantities { get; } = new Dictionary<string, Quantity>
         {
-            [StandardQuantities.Length] = new Quantity(StandardQuantities.Length, "m"),
-            [StandardQuantities.Precipitations] = new Quantity(StandardQuantities.Precipitations, "mm"),
-            [StandardQuantities.RainIntensity] = new Quantity(StandardQuantities.RainIntensity, "mm/h"),
+            [StandardQuantities.Length] = new Quantity("m"),
+            [StandardQuantities.Precipitations] = new Quantity("mm"),
+            [StandardQuantities.RainIntensity] = new Quantity("mm/h"),
         };
 
         public Quantity GetQuantity(string quantity) =>
@@ -554,16 +551,11 @@ namespace FendaVia.Influx.Configuration
 
         public List<string> Messages { get; } = new List<string>();
 
-        public List<EntityBase> UpdatedEntities { get; } = new List<EntityBase>();
-
         public void ReportMessage(string message) => Messages.Add(message);
 
+        // The updated entities are the store's own objects, so there is nothing more to save.
         public void UpdateEntity(EntityBase entity)
         {
-            if (!UpdatedEntities.Contains(entity))
-            {
-                UpdatedEntities.Add(entity);
-            }
         }
     }
 }

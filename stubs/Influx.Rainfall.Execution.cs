@@ -1,4 +1,5 @@
 // Stand-in for the host platform: FendaVia.Influx.Rainfall.Execution (the rainfall computation engine and its inputs/results) and FendaVia.Influx.OfflineSimulation.
+using FendaVia.Em2s;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Em2s.TimeSeries.ForecastData;
 using FendaVia.Influx.Entities;
@@ -71,8 +72,6 @@ namespace FendaVia.Influx.Rainfall.Execution
 
         public string Name { get; } = name;
 
-        public IEnumerable<Guid> AreaIds => samples.Keys;
-
         public void Add(Guid areaId, DataSample<double> sample)
         {
             if (!samples.TryGetValue(areaId, out var list))
@@ -86,7 +85,8 @@ namespace FendaVia.Influx.Rainfall.Execution
 
     /// <summary>
     /// The host's rainfall engine: per input and area, one value per result step from StartTime to EndTime
-    /// (gauges: mean of the valid samples; meteo model: its sample; spatial: mean of the non-null cells),
+    /// (gauges: mean of the valid samples; meteo model: its sample; spatial: mean of the non-null cells whose centre lies inside
+    /// the area's polygon, none for an area without one),
     /// forecasts issued at EndTime up to EndTime + MaxForecast, "Raw Rain" = first input with a value, "NetRain" = raw rain.
     /// </summary>
     public class RainfallComputationService : IRainfallComputationService
@@ -112,12 +112,11 @@ namespace FendaVia.Influx.Rainfall.Execution
                 var items = new RainfallComputationItems(input.Name);
                 var observed = new Dictionary<DateTime, double>[areas.Length];
                 var forecasted = new Dictionary<DateTime, double>[areas.Length];
-                var inputForecast = forecastTimes.Count > 0 ? ForecastValues(input, context.EndTime, forecastTimes) : new Dictionary<DateTime, double>();
                 for (int a = 0; a < areas.Length; a++)
                 {
                     context.CancellationToken.ThrowIfCancellationRequested();
                     observed[a] = ObservedValues(input, areas[a], context.StartTime, context.EndTime, observedTimes);
-                    forecasted[a] = inputForecast;
+                    forecasted[a] = forecastTimes.Count > 0 ? ForecastValues(input, areas[a], context.EndTime, forecastTimes) : new Dictionary<DateTime, double>();
                     foreach (var (time, value) in observed[a].OrderBy(p => p.Key))
                         items.Add(areas[a].Id, new DataSample<double>(time, value));
                     foreach (var (time, value) in forecasted[a].OrderBy(p => p.Key))
@@ -187,14 +186,14 @@ namespace FendaVia.Influx.Rainfall.Execution
                     AddOnGrid(values, meteo.ScalarTimeSeries.GetDataSamples(start, end), times);
                     break;
                 case SpatialRainfallInput spatial when spatial.SpatialTimeSeries != null:
-                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetDataSamples<SpatialField>(start, end), times);
+                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetDataSamples<SpatialField>(start, end), times, CoveredCells(area, spatial.SpatialTimeSeries));
                     break;
             }
 
             return values;
         }
 
-        static Dictionary<DateTime, double> ForecastValues(RainfallInput input, DateTime issueLimit, List<DateTime> times)
+        static Dictionary<DateTime, double> ForecastValues(RainfallInput input, RainArea area, DateTime issueLimit, List<DateTime> times)
         {
             var values = new Dictionary<DateTime, double>();
             switch (input)
@@ -205,7 +204,7 @@ namespace FendaVia.Influx.Rainfall.Execution
                         AddOnGrid(values, meteo.ScalarTimeSeries.GetForecastDataSamples(newest), times);
                     break;
                 case SpatialRainfallInput spatial when spatial.SpatialTimeSeries != null:
-                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetBestDataSamples(times[0], times[^1], false), times);
+                    AddFieldsOnGrid(values, spatial.SpatialTimeSeries.GetBestDataSamples(times[0], times[^1], false), times, CoveredCells(area, spatial.SpatialTimeSeries));
                     break;
             }
 
@@ -219,29 +218,36 @@ namespace FendaVia.Influx.Rainfall.Execution
                 values[sample.Time] = sample.Value;
         }
 
-        static void AddFieldsOnGrid(Dictionary<DateTime, double> values, IEnumerable<DataSample<SpatialField>> samples, List<DateTime> times)
+        static void AddFieldsOnGrid(Dictionary<DateTime, double> values, IEnumerable<DataSample<SpatialField>> samples, List<DateTime> times, List<SpatialGridInfluxCell> covered)
         {
             var grid = new HashSet<DateTime>(times);
             foreach (var sample in samples.Where(s => grid.Contains(s.Time) && s.IsValidAndNotMissing()))
-                if (FieldMean(sample.Value) is double mean)
+                if (FieldMean(sample.Value, covered) is double mean)
                     values[sample.Time] = mean;
         }
 
-        static double? FieldMean(SpatialField field)
+        static double? FieldMean(SpatialField field, List<SpatialGridInfluxCell> covered)
         {
             if (field is not SpatialField<double?> cells)
                 return null;
-            double sum = 0;
-            int count = 0;
-            for (int column = 0; column < cells.Columns; column++)
-                for (int row = 0; row < cells.Rows; row++)
-                    if (cells[column, row] is double value)
-                    {
-                        sum += value;
-                        count++;
-                    }
+            var values = covered.Select(c => cells[c.Column, c.Row]).OfType<double>().ToList();
+            return values.Count == 0 ? null : values.Average();
+        }
 
-            return count == 0 ? null : sum / count;
+        // The grid cells whose centre falls on a pixel of the area's polygon as BitmapHelper rasterises it; none without a polygon.
+        static List<SpatialGridInfluxCell> CoveredCells(RainArea area, SpatialTimeSeries series)
+        {
+            if (area is not Catchment { Points.Count: > 0 } catchment || series.SpatialGrid is not SpatialGridInflux grid)
+                return new List<SpatialGridInfluxCell>();
+            using var image = BitmapHelper.DrawImageFromPoints(catchment.Points);
+            var north = image.VerticalOffset + (image.VerticalRatio * image.Bitmap.Height);
+            return grid.Cells.Where(cell =>
+            {
+                var centre = BitmapHelper.ComputeCentroid(cell.Vertices.ToList());
+                var x = (int)Math.Floor((centre.Longitude - image.HorizontalOffset) / image.HorizontalRatio);
+                var y = (int)Math.Floor((north - centre.Latitude) / image.VerticalRatio);
+                return x >= 0 && y >= 0 && x < image.Bitmap.Width && y < image.Bitmap.Height && image.Bitmap.GetPixel(x, y).ToArgb() != 0;
+            }).ToList();
         }
     }
 }

@@ -20,7 +20,7 @@ namespace FendaVia.Influx.Rainfall.Entities
         public RainSetting RainSetting { get; set; }
     }
 
-    public abstract class InfluxRainfallModel : InfluxEntity
+    public abstract class InfluxRainfallModel : InfluxEntity, IModelWithFaultTimeSeries
     {
         public TimeSpan ResultStep { get; set; } = TimeSpan.FromMinutes(5);
 

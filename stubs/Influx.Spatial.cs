@@ -163,7 +163,7 @@ namespace FendaVia.Em2s
         }
 
         // Area centroid of the polygon; the vertex mean when the area is zero.
-        private static Location ComputeCentroid(IList<Location> points)
+        internal static Location ComputeCentroid(IList<Location> points)
         {
             double area = 0, cx = 0, cy = 0;
             var x0 = points[0].Longitude;

@@ -18,10 +18,7 @@ namespace Lordetro.Em2s.Application.BuildingBlocks.Modularity
     {
         public ModuleDependencyAttribute(Type moduleType)
         {
-            ModuleType = moduleType;
         }
-
-        public Type ModuleType { get; }
     }
 
     // What modules registered during initialization.
@@ -189,15 +186,12 @@ namespace Lordetro.Em2s.Configuration.Services
     // A group of shown properties; Title is null for properties shown outside any group.
     public class FormGroupMetadata
     {
-        public FormGroupMetadata(string title, bool isExpanded)
+        public FormGroupMetadata(string title)
         {
             Title = title;
-            IsExpanded = isExpanded;
         }
 
         public string Title { get; }
-
-        public bool IsExpanded { get; }
 
         public List<string> Properties { get; } = new List<string>();
     }
@@ -238,7 +232,7 @@ namespace Lordetro.Em2s.Configuration.Services
             var member = body as MemberExpression ?? throw new ArgumentException("The expression must select a member.", nameof(property));
             if (current == null)
             {
-                current = new FormGroupMetadata(null, true);
+                current = new FormGroupMetadata(null);
                 metadata.Groups.Add(current);
             }
 
@@ -248,7 +242,7 @@ namespace Lordetro.Em2s.Configuration.Services
 
         public FormTypeMetadataBuilder<T> BeginGroup(string title, bool isExpanded)
         {
-            current = new FormGroupMetadata(title, isExpanded);
+            current = new FormGroupMetadata(title);
             metadata.Groups.Add(current);
             return this;
         }

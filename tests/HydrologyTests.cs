@@ -36,6 +36,8 @@ public class HydrologyTests
 
     static HydrologyModel Model(Host host) => host.Store.OfType<HydrologyModel>().Single();
 
+    static double Fault(Host host, DateTime time) => Model(host).FaultTimeSeries.GetDataSamples(time, time).Single().Value;
+
     static HydrologyModelOutput Output(Host host, string name) => Model(host).GetOutputs(host.Store).Single(o => o.Name == name);
 
     /// <summary>Runs the model as the host does; returns the execution record and the flow samples that the run saved per output.</summary>
@@ -70,6 +72,7 @@ public class HydrologyTests
         Assert.Equal(TimeSpan.FromMinutes(30), record.Hindcast);
         Assert.Equal(TimeSpan.FromMinutes(30), record.Forecast);
         Assert.Equal("2026-12-01T10:20:00Z", (string)record.ExtraInformation.Attribute("HotStartupTime"));
+        Assert.Equal(0, Fault(host, At(10, 30)));
         var sc1 = flow("SC1");
         Assert.Equal(At(10, 0), sc1[0].Time);
         Assert.Equal(13, sc1.Length);
@@ -90,7 +93,6 @@ public class HydrologyTests
         var sc1 = Output(host, "SC1");
         Assert.Equal((3, 36.0, 1.5, 0.02, 0.5, 1.0, 0.1, 30.0), (sc1.NumberOfLinearStorage, sc1.Surface, sc1.LengthFactor, sc1.SlopeFactor, sc1.ImperviousFactor, sc1.ReductionFactor, sc1.DryWeatherFlow, sc1.KFactor));
         Assert.Equal(18, Output(host, "SC2").Surface);
-        Assert.Equal(2, context.UpdatedEntities.Count);
         Assert.Equal([HydrologyResources.DetectedCatchmentsInFile.FormatCurrentCulture(2)], context.Messages);
     }
 
@@ -143,7 +145,7 @@ public class HydrologyTests
     [Theory]
     [InlineData(null, 10, 30, "[KFactor] must be between +-1")]
     [InlineData("hydrology-import.xml", 11, 40, "Hydrology model has no rainfall input for catchment SC2")]
-    public void FailuresAreRecordedOnTheExecution(string importFile, int hour, int minute, string error)
+    public void FailuresAreRecordedOnTheExecutionAndTheFaultSeries(string importFile, int hour, int minute, string error)
     {
         var host = Start(importFile);
         ((ScalarTimeSeries)host.Scenario.Series["SC1 rain"]).SaveDataSamples([new DataSample<double>(At(11, 40), 0)]);
@@ -152,6 +154,7 @@ public class HydrologyTests
 
         Assert.False(record.Success);
         Assert.StartsWith("System.InvalidOperationException: " + error, record.Errors);
+        Assert.Equal(1, Fault(host, At(hour, minute)));
     }
 
     [Fact]
@@ -215,7 +218,6 @@ public class HydrologyTests
         // Parameters missing from the file are copied as zero over the defaults of 1.
         Assert.Equal((0.0, 0.0, 0.0, 0.0), (sc1.ImperviousFactor, sc1.ReductionFactor, sc1.KFactor, sc1.DryWeatherFlow));
         Assert.Equal(1, Output(host, "SC2").NumberOfLinearStorage);
-        Assert.Equal([sc1], context.UpdatedEntities);
         Assert.Equal([HydrologyResources.DetectedCatchmentsInFile.FormatCurrentCulture(3), HydrologyResources.CatchmentNotProcessed], context.Messages);
     }
 }

@@ -233,7 +233,6 @@ public class OldRainfallTests
         Assert.Equal(TimeSpan.FromMinutes(90), sc1.DetectionWindowDuration);
         Assert.Equal(0.4, sc1.DryWeatherThreshold);
         Assert.Equal(1.5, sc1.InitialLooses);
-        Assert.Equal([sc1], context.UpdatedEntities);
         Assert.Equal(0.6, Output(host, "SC2").InitialLooses);
         Assert.Equal(2, context.Messages.Count);
     }
@@ -248,6 +247,6 @@ public class OldRainfallTests
                   "<Parametres><Parametre Nom=\"Pertes_initiales\">1.5 mm</Parametre></Parametres></Bassin_versant></Liste>";
 
         Assert.Throws<FormatException>(() => service.Update(context, Model(host).Id, Encoding.UTF8.GetBytes(xml)));
-        Assert.Empty(context.UpdatedEntities);
+        Assert.Equal(0.6, Output(host, "SC1").InitialLooses);
     }
 }

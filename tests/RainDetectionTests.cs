@@ -61,8 +61,6 @@ public class RainDetectionTests
 
         AssertTwoBurstEvents(Events(manager, area));
         Assert.Equal("10:10=1 11:05=0 12:00=1 12:50=0", Weather(area));
-        var request = host.Dispatchers.Created.SelectMany(d => d.Requests).Last();
-        Assert.Equal((area.GetWeatherTimeSeries(), T("10:10"), T("12:50")), (request.TimeSeries, request.StartTime!.Value, request.EndTime!.Value));
         Assert.Empty(host.Run(task, host.CreateContext(T("13:01"))));
     }
 

@@ -175,7 +175,7 @@ public class Scenario
         }
     }
 
-    static RainClassification ReadClassification(JsonElement json)
+    RainClassification ReadClassification(JsonElement json)
     {
         static TimeSpan Span(JsonElement e, string name) => TimeSpan.Parse(e.GetProperty(name).GetString(), CultureInfo.InvariantCulture);
         var classification = new RainClassification();
@@ -192,6 +192,13 @@ public class Scenario
             Color = ColorTranslator.FromHtml(r.GetProperty("color").GetString()),
             Thresholds = r.GetProperty("thresholds").EnumerateObject().ToDictionary(t => TimeSpan.Parse(t.Name, CultureInfo.InvariantCulture), t => t.Value.GetDouble())
         }).ToList();
+        // "pca": {"weatherTypes": series, "groups": [{"type", "name"}]} gives the event types.
+        if (json.TryGetProperty("pca", out var pca))
+            classification.PCAModel = new PCAModel
+            {
+                WeatherTypeTimeSeries = Scalar(pca, "weatherTypes"),
+                Groups = pca.GetProperty("groups").EnumerateArray().Select(g => new PCAGroup { GroupType = (PCAGroupType)g.GetProperty("type").GetInt32(), Name = g.GetProperty("name").GetString() }).ToList()
+            };
         return classification;
     }
 

@@ -100,6 +100,26 @@ public class RainDetectionTests
         AssertTwoBurstEvents(Events(manager, area));
     }
 
+    // The corrected 10:20 sample lies in the closed first event, whose end is found only past its stored end.
+    [Fact]
+    public void ACorrectedSampleInAClosedEventRebuildsItClosedAndTheNextRunKeepsEachEventOnce()
+    {
+        var (host, area, manager) = Start();
+        var task = host.FindTask(HydrologyResources.RainDetection);
+        Add(area, [.. Bursts, ("12:30", 0)]);
+        host.Run(task, host.CreateContext(T("13:00")));
+
+        Add(area, ("10:20", 4));
+        host.Run(task, host.CreateContext(T("13:05")));
+        Add(area, ("13:05", 0));
+        host.Run(task, host.CreateContext(T("13:10")));
+
+        var events = Events(manager, area);
+        Assert.Equal(2, events.Length);
+        Assert.Equal((T("10:35"), 10d), (events[0].EndTime!.Value, events[0].Accumulation!.Value));
+        Assert.Equal(TimeSpan.FromMinutes(85), events[1].DryPeriod);
+    }
+
     [Fact]
     public void ManagerCreatesReadsResetsAndDeletesThroughTheRegisteredSingleton()
     {

@@ -52,8 +52,9 @@ public class RainDetectionEngine
         var retentionInterval = GetAdjustedToEventsPeriod(existingRainEvents, startTime, endTime);
 
         // Calcul des événement à partir des données pluviométriques présentes dans la CL
+        // Read one adjustment duration past the end, where the end of an event ending there is found.
         var samplesStartTime = retentionInterval.StartTime.Add(-detectionCriteria.Duration);
-        var rainSamples = serie.GetDataSamples(samplesStartTime, retentionInterval.EndTime);
+        var rainSamples = serie.GetDataSamples(samplesStartTime, retentionInterval.EndTime.Add(setting.Classification.RainDetection.AdjustmentCriteria.Duration));
 
         // Detection starts at the adjusted start, so existing events that overlap the requested
         // range are rebuilt whole before the delete below.

@@ -37,23 +37,32 @@ public static class Program
 
         if (args[1] == "run")
             TraceSource.Initializing += (_, e) => e.TraceSource.Listeners.Add(new TraceErrors());
-        var host = Host.Start(args[0]);
-        var rest = args.Skip(2).ToArray();
-        switch (args[1])
+        try
         {
-            case "modules": Modules(host); break;
-            case "forms": Forms(host); break;
-            case "menu": Menu(host); break;
-            case "hierarchy": PrintNodes(host.Hierarchy.Build(StandardHierarchies.System).RootNodes, ""); break;
-            case "outputs": Outputs(host); break;
-            case "run": Run(host, rest); break;
-            case "import": Import(host, rest[0], rest[1]); break;
-            case "simulate": Simulate(host, rest); break;
-            case "events": Events(host, rest); break;
-            case "serve": Serve(host, rest); break;
-            default:
-                Console.Error.WriteLine($"unknown command {args[1]}");
-                return 2;
+            var host = Host.Start(args[0]);
+            var rest = args.Skip(2).ToArray();
+            switch (args[1])
+            {
+                case "modules": Modules(host); break;
+                case "forms": Forms(host); break;
+                case "menu": Menu(host); break;
+                case "hierarchy": PrintNodes(host.Hierarchy.Build(StandardHierarchies.System).RootNodes, ""); break;
+                case "outputs": Outputs(host); break;
+                case "run": Run(host, rest); break;
+                case "import": Import(host, rest[0], rest[1]); break;
+                case "simulate": Simulate(host, rest); break;
+                case "events": Events(host, rest); break;
+                case "serve": Serve(host, rest); break;
+                default:
+                    Console.Error.WriteLine($"unknown command {args[1]}");
+                    return 2;
+            }
+        }
+        catch (Exception e)
+        {
+            // A mistake in the command line or in an input file ends in one line, as a failed run does.
+            Console.WriteLine($"failed: {e.GetType().Name}: {e.Message}");
+            return 1;
         }
 
         return 0;
@@ -70,6 +79,16 @@ public static class Program
             var c = task.Configuration;
             Console.WriteLine($"task '{task.Name}' ({task.Task.GetType().Name}): period {c.Period.TimeSpan}, hidden {c.IsHidden}, trace {c.DisplayTraceOfStartAndEnd}, " +
                               $"concurrent {c.AllowConcurrentExecution}, user-schedulable {c.IsUserSchedulable}, run at startup {c.RunImmediatelyAfterStartup}");
+        }
+
+        // The tracker keys a model's dependencies by its id, RainDetectionTask's by its private fixed task id.
+        foreach (var task in host.Tasks.Registrations)
+        {
+            var ids = task.Task.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(Guid))
+                .Select(f => (Guid)f.GetValue(task.Task)!).Append((task.Task as EntityBase)?.Id ?? Guid.Empty);
+            var series = host.Tracker.Registrations.Where(r => ids.Contains(r.Key)).SelectMany(r => r.Value).ToList();
+            if (series.Count > 0)
+                Console.WriteLine($"tracker '{task.Name}': {string.Join(", ", series.Select(s => host.Scenario.Series.FirstOrDefault(p => p.Value == s).Key ?? s.Name))}");
         }
 
         foreach (var (service, implementation) in host.Setup.EntityStoreServices)

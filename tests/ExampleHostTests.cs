@@ -24,6 +24,40 @@ public class ExampleHostTests
         return path;
     }
 
+    /// <summary>Runs the example program; returns its exit code and the lines it printed.</summary>
+    static (int Code, string[] Lines) RunProgram(params string[] args)
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            return (Program.Main(args), output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+    }
+
+    [Fact]
+    public void ModulesPrintsTheSeriesEachTaskTracks()
+    {
+        var (code, lines) = RunProgram(TestHost.Scenario("basin.json"), "modules");
+
+        Assert.Equal(0, code);
+        Assert.Equal(["tracker 'RM': G1 rain, G2 rain, Meteo", $"tracker '{HydrologyResources.RainDetection}': SC1 rain"], lines.Where(l => l.StartsWith("tracker")));
+    }
+
+    [Fact]
+    public void AMistakeInAnInputFileEndsInOneFailedLine()
+    {
+        var (code, lines) = RunProgram(Variant(models => models[2]!["catchment"] = "Nowhere"), "modules");
+
+        Assert.Equal(1, code);
+        Assert.Equal(["failed: KeyNotFoundException: The given key 'Nowhere' was not present in the dictionary."], lines);
+    }
+
     [Fact]
     public void ModulesRegisterTasksServicesImportsAndExtensionsAtStart()
     {

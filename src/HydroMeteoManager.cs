@@ -124,7 +124,7 @@ namespace FendaVia.Influx.Hydrology
             // still have observations to match.
             var measure = query.SourceSerie.GetDataSamples(query.StartTime, query.EndTime.Add(maximumOffset));
 
-            var dico = GetSourceData(query);
+            var dico = ResampleDatas(measure.ToList());
             var threshold = query.Threshold;
 
             if (dico.Keys.Count > 0 && targetSample.Keys.Count > 0)

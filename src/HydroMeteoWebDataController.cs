@@ -26,6 +26,7 @@ namespace FendaVia.Influx.Hydrology
             ValidationHelper.IsNotNull(quantityService);
             ValidationHelper.IsNotNull(hierarchyService);
             ValidationHelper.IsNotNull(rainEventManager);
+            ValidationHelper.IsNotNull(hydroMeteoManager);
 
             this.quantityService = quantityService;
             this.hierarchyService = hierarchyService;

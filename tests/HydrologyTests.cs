@@ -127,8 +127,9 @@ public class HydrologyTests
     }
 
     [Fact]
-    public void HotStartFileThatNoLongerFitsIsIgnoredAndTheRunSpinsUp()
+    public void HotStartFileThatNoLongerFitsIsIgnoredAndTheRunSpinsUpAsAColdRun()
     {
+        var cold = Run(Start("hydrology-import-2-storages.xml"), At(10, 40));
         var host = Start();
         Run(host, At(10, 30));
         Import(host, File.ReadAllBytes(TestHost.Scenario("hydrology-import-2-storages.xml")));
@@ -136,8 +137,10 @@ public class HydrologyTests
         var (record, flow) = Run(host, At(10, 40));
 
         Assert.True(record.Success, record.Errors);
-        // The full spin-up: from the time of forecast minus SpinupDuration (30 minutes), not the hot start.
+        // The full spin-up: from the time of forecast minus SpinupDuration (30 minutes), not the hot start, on the rain of that period.
+        Assert.Equal(TimeSpan.FromMinutes(30), record.Hindcast);
         Assert.Equal(At(10, 10), flow("SC1")[0].Time);
+        Assert.All(new[] { "SC1", "SC2" }, name => Assert.Equal(cold.Flow(name).Select(s => (s.Time, s.Value)), flow(name).Select(s => (s.Time, s.Value))));
     }
 
     [Theory]

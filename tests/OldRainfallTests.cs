@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Drawing;
+using System.Reflection;
 using System.Text;
 using Example;
 using FendaVia.Em2s;
@@ -137,6 +139,21 @@ public class OldRainfallTests
         Assert.True(record.Success);
         Assert.Equal(used ? TimeSpan.FromMinutes(10) : TimeSpan.Zero, record.Forecast);
         Assert.Equal(used ? 2 : 0, Samples(Output(host, "SC1").RadarRainTimeSeries).Count);
+    }
+
+    [Fact]
+    public void RadarLeftOutIsTracedWithTheRadarSeriesName()
+    {
+        var host = TestHost.Start();
+        var trace = new StringWriter();
+        var listener = new TextWriterTraceListener(trace);
+        var source = (TraceSource)typeof(OldRainfallModel).Assembly.GetType("FendaVia.Influx.Hydrology.Rainfall.OldRainfallTask")!.GetField("TraceSource", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        source.Listeners.Add(listener);
+
+        Run(host, T(11, 0));
+        source.Listeners.Remove(listener);
+
+        Assert.Contains("Warning: 0 : Notify Event [Radar] no data (or data too old) for radar Radar" + Environment.NewLine, trace.ToString());
     }
 
     // SC2 raw rain 0.9, 1.8, 2.4, 1.5, 0.6 from 10:10; with a 5 min window the sum is the step before.

@@ -19,9 +19,9 @@ public class WebApiTests
 {
     static readonly DateTime T0 = new(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc);
 
-    static async Task<(Host Host, WebApplication App, HttpClient Client)> Serve()
+    static async Task<(Host Host, WebApplication App, HttpClient Client)> Serve(string scenario = "verification.json")
     {
-        var host = TestHost.Start("verification.json");
+        var host = TestHost.Start(scenario);
         var app = Program.CreateWebApplication(host, "http://127.0.0.1:0", web => web.UseTestServer());
         await app.StartAsync();
         return (host, app, app.GetTestClient());
@@ -128,6 +128,17 @@ public class WebApiTests
         await using var _ = app;
 
         Assert.Equal(expected, Groups(await Post(client, "bias", VerificationQuery(host, target, forecasts))));
+    }
+
+    [Fact]
+    public async Task BiasReadsObservationsUpToTheEndTimePlusTheLongestLeadTime()
+    {
+        var (host, app, client) = await Serve("bias.json");
+        await using var _ = app;
+        var query = new { areaId = Id(host, "Bias"), sourceName = "Gauges", targetName = "Radar", useForecastForTarget = true, startTime = T0.AddHours(-4), endTime = T0.AddHours(-1) };
+
+        // Issued 06, 07, 09 h; observed hours 3, 9, 14, 6, 0 at 07-11 h and 5 at 12 h. Lead 3 h: 5 to 14 (64 %), 8 to 6 (33 %), 6 to 5 (20 %).
+        Assert.Equal(["01:00:00: 0.33 0 0.33 0.33", "02:00:00: 0 0.5 0.5 0", "03:00:00: 0 0.33 0.33 0.33"], Groups(await Post(client, "bias", query)));
     }
 
     [Fact]

@@ -133,6 +133,24 @@ internal class HydrologyTask
         var execution = context.ModelExecutionRepository.CreateNewModelExecution<HydrologyModelExecution>(this.model, this.model.Name, timeOfForecast);
         try
         {
+            // A hotstart file that is missing or does not fit the current catchments is ignored,
+            // and the run falls back to a cold start with full spin-up, before the rain is loaded.
+            string previousRunHotstartFile = null;
+            if (previousRun != null)
+            {
+                previousRunHotstartFile = Path.Combine(previousRun.RunDirectory, string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd-HH-mm-ss}.hydrology", previousRun.HotStartupTime));
+                TraceSource.TraceVerbose(HydrologyResources.UsingHotstartFile.FormatCurrentCulture(previousRunHotstartFile));
+                // Control that our file is OK
+                var checker = new HydrologyComputeHotStartFile(this.outputs.Select(o => new HydrologyComputeItem(o, [])));
+                if (!File.Exists(previousRunHotstartFile) || !checker.IsFileValid(previousRunHotstartFile))
+                {
+                    // It is an error, cause we don't have a HOTSTARTUP file, then we extend execution period **AS IF** we were doing a non-hotstart run
+                    startTime = timeOfForecast - this.model.SpinupDuration;
+                    TraceSource.TraceError(HydrologyResources.IgnoreHotstartFile.FormatCurrentCulture(previousRunHotstartFile));
+                    previousRunHotstartFile = null;
+                }
+            }
+
             // Save initial execution status
             execution.Hindcast = timeOfForecast - startTime;
             execution.Forecast = endTime - timeOfForecast;
@@ -180,24 +198,9 @@ internal class HydrologyTask
 
             // Setup computation
             var hydrologyEngine = new HydrologyComputeEngine(startTime, endTime, model.TimeStep, execution.RunDirectory, lis);
-            if (previousRun != null)
+            if (previousRunHotstartFile != null)
             {
-                var previousRunHotstartFile = Path.Combine(previousRun.RunDirectory, string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd-HH-mm-ss}.hydrology", previousRun.HotStartupTime));
-                TraceSource.TraceVerbose(HydrologyResources.UsingHotstartFile.FormatCurrentCulture(previousRunHotstartFile));
-                // Control that our file is OK
-                var checker = new HydrologyComputeHotStartFile(lis);
-                // A hotstart file that is missing or does not fit the current catchments is
-                // ignored, and the run falls back to a cold start with full spin-up.
-                if (File.Exists(previousRunHotstartFile) && checker.IsFileValid(previousRunHotstartFile))
-                {
-                    hydrologyEngine.InputHotstartupFile = previousRunHotstartFile;
-                }
-                else
-                {
-                    // It is an error, cause we don't have a HOTSTARTUP file, then we extend execution period **AS IF** we were doing a non-hotstart run
-                    hydrologyEngine.StartTime = timeOfForecast - this.model.SpinupDuration;
-                    TraceSource.TraceError(HydrologyResources.IgnoreHotstartFile.FormatCurrentCulture(previousRunHotstartFile));
-                }
+                hydrologyEngine.InputHotstartupFile = previousRunHotstartFile;
             }
 
             // The state at TOF minus HindcastOffset is written out so the next run can resume from

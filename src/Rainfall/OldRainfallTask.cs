@@ -107,7 +107,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                         endTime = maxTime;
                         isRadarSourceValid = true;
                     } else {
-                        TraceSource.TraceWarning(HydrologyResources.NoRadarDataOrDataIsTooOld);
+                        TraceSource.TraceWarning(HydrologyResources.NoRadarDataOrDataIsTooOld.FormatCurrentCulture(new object[] {model.RadarTimeSeries.Name}));
                     }
                 }
             }

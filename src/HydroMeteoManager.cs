@@ -39,7 +39,8 @@ namespace FendaVia.Influx.Hydrology
             offsets = offsets.Distinct().ToList();
             var maxOffset = offsets.Max();
 
-            var observedSample = GetSourceData(query);
+            // As for the bias, observations are read up to the end time plus the longest lead time.
+            var observedSample = GetSourceData(query, maxOffset);
             var threshold = query.Threshold;
 
             if (observedSample.Keys.Count > 0 && targetSample.Keys.Count > 0)
@@ -275,9 +276,9 @@ namespace FendaVia.Influx.Hydrology
             return result;
         }
 
-        static Dictionary<DateTime, DataSample<double>> GetSourceData(HydroMeteoQuery query)
+        static Dictionary<DateTime, DataSample<double>> GetSourceData(HydroMeteoQuery query, TimeSpan maxOffset)
         {
-            return ResampleDatas(query.SourceSerie.GetDataSamples(query.StartTime, query.EndTime).ToList());
+            return ResampleDatas(query.SourceSerie.GetDataSamples(query.StartTime, query.EndTime.Add(maxOffset)).ToList());
         }
 
         static Dictionary<DateTime, DataSample<double>> ResampleDatas(List<DataSample<double>> samples)

@@ -42,9 +42,10 @@ namespace FendaVia.Influx.Hydrology
         [HttpPost, Route("rainEvents")]
         public async Task<ClientRainEvents> GetHydroMeteoRainEvents(WebDataSamplesQuery query)
         {
-            // This check has to come before query.EntityId.Value is read. EntityId is nullable,
+            // These checks have to come before query.EntityId.Value is read. EntityId is nullable,
             // and reading .Value on a null EntityId would throw.
             WebServiceValidationHelper.IsNotNull(query, "query");
+            WebServiceValidationHelper.IsNotNull(query.EntityId, "entityId");
 
             var clientRainEvents = new ClientRainEvents();
             var rainEventQuery = new RainEventQuery(query.EntityId.Value, query.StartTime, query.EndTime);

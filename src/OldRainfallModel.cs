@@ -226,10 +226,9 @@ namespace FendaVia.Influx.Hydrology
             var outputs = this.CompleteEntityConfiguration(context);
             foreach (var output in outputs)
             {
-                // Embedded series are created or deleted according to the flag passed; both are
-                // called with true.
-                output.PluviometerRainTimeSeriesReference.CreateOrDeleteEmbeddedTimeSeries(HydrologyResources.PluviometerRainTimeSeries, true);
-                output.RadarRainTimeSeriesReference.CreateOrDeleteEmbeddedTimeSeries(HydrologyResources.RadarRainTimeSeries, true);
+                // Embedded series are created or deleted according to the user's save options.
+                output.PluviometerRainTimeSeriesReference.CreateOrDeleteEmbeddedTimeSeries(HydrologyResources.PluviometerRainTimeSeries, this.SavePluviometerRain);
+                output.RadarRainTimeSeriesReference.CreateOrDeleteEmbeddedTimeSeries(HydrologyResources.RadarRainTimeSeries, this.SaveRadarRain);
             }
         }
         #endregion

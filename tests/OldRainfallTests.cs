@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using Example;
 using FendaVia.Em2s;
+using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Configuration;
 using FendaVia.Influx.Entities;
@@ -139,6 +140,30 @@ public class OldRainfallTests
         Assert.True(record.Success);
         Assert.Equal(used ? TimeSpan.FromMinutes(10) : TimeSpan.Zero, record.Forecast);
         Assert.Equal(used ? 2 : 0, Samples(Output(host, "SC1").RadarRainTimeSeries).Count);
+    }
+
+    [Fact]
+    public void RadarFieldsOffTheTimeStepAreProjectedOnTheStepTheyFallIn()
+    {
+        var host = TestHost.Start("oldrainfall-offstep-radar.json");
+
+        var record = Run(host, T(10, 50));
+
+        // Fields 12 at 10:57 and 24 at 11:02, times 5 / 60.
+        Assert.True(record.Success);
+        Assert.Equal([(T(10, 55), 1.0), (T(11, 0), 2.0)], Samples(Output(host, "SC1").RadarRainTimeSeries).Select(s => (s.Key, s.Value.Value)).Order());
+    }
+
+    [Fact]
+    public void SavingTheModelKeepsOnlyTheRainSeriesThatItsSaveOptionsAskFor()
+    {
+        var host = TestHost.Start();
+        Model(host).SaveRadarRain = false;
+
+        new ConfigurationRepository(host.Store).Save(Model(host));
+
+        Assert.All(host.Store.OfType<OldRainfallModelOutput>(), o => Assert.Null(o.RadarRainTimeSeries));
+        Assert.All(host.Store.OfType<OldRainfallModelOutput>(), o => Assert.NotNull(o.PluviometerRainTimeSeries));
     }
 
     [Fact]

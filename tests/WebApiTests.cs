@@ -131,14 +131,16 @@ public class WebApiTests
     }
 
     [Fact]
-    public async Task BiasReadsObservationsUpToTheEndTimePlusTheLongestLeadTime()
+    public async Task BiasAndRankReadObservationsUpToTheEndTimePlusTheLongestLeadTime()
     {
         var (host, app, client) = await Serve("bias.json");
         await using var _ = app;
-        var query = new { areaId = Id(host, "Bias"), sourceName = "Gauges", targetName = "Radar", useForecastForTarget = true, startTime = T0.AddHours(-4), endTime = T0.AddHours(-1) };
+        var query = new { areaId = Id(host, "Bias"), sourceName = "Gauges", targetName = "Radar", useForecastForTarget = true, threshold = 8.0, startTime = T0.AddHours(-4), endTime = T0.AddHours(-1) };
 
         // Issued 06, 07, 09 h; observed hours 3, 9, 14, 6, 0 at 07-11 h and 5 at 12 h. Lead 3 h: 5 to 14 (64 %), 8 to 6 (33 %), 6 to 5 (20 %).
         Assert.Equal(["01:00:00: 0.33 0 0.33 0.33", "02:00:00: 0 0.5 0.5 0", "03:00:00: 0 0.33 0.33 0.33"], Groups(await Post(client, "bias", query)));
+        // Rank, threshold 8: lead 2 h of the 07 h forecast (18.5) meets 14 at 09 h, lead 3 h of the 06 h one (5) meets 14 at 09 h.
+        Assert.Equal(["01:00:00: 0 0 1 2", "02:00:00: 2 0 0 1", "03:00:00: 0 1 1 1"], Groups(await Post(client, "rank", query)));
     }
 
     [Fact]

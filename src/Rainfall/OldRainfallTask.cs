@@ -280,7 +280,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
             var roundEnd = radarDataSamples.Last().Time.RoundDate(timestep);
             var reprojectDataSamples = new List<DataSample<SpatialField>>();
             for (var currTime = roundStart; currTime <= roundEnd; currTime += timestep) {
-                var lastSampleInWindow = radarDataSamples.Where(d => d.Time <= currTime).LastOrDefault();
+                var lastSampleInWindow = radarDataSamples.Where(d => d.Time.RoundDate(timestep) <= currTime).LastOrDefault();
 
                 // Set sample time to the timestep time
                 reprojectDataSamples.Add(lastSampleInWindow.DuplicateWithTime(currTime));

@@ -13,8 +13,6 @@ using FendaVia.Influx.Execution;
 using FendaVia.Influx.Execution.TasksManagement;
 using FendaVia.Influx.Hydrology;
 using FendaVia.Influx.Entities;
-using FendaVia.Influx.Execution;
-using FendaVia.Influx.Execution.TasksManagement;
 using FendaVia.Influx.Hydrology.Rainfall;
 
 

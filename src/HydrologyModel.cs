@@ -29,7 +29,7 @@ namespace FendaVia.Influx.Hydrology
         {
             this.InfluxScheduler = new InfluxSchedulerConfiguration
                                    {
-                                       Period = new PeriodSpan(5, PeriodSpanUnit.Minute)
+                                       Period = new PeriodSpan(5, PeriodSpanUnit.Minutes)
                                    };
             this.TimeStep = TimeSpan.FromMinutes(5);
             // 24 hours of spin-up before the hindcast start, so the stores begin from a warmed-up

@@ -128,7 +128,7 @@ namespace FendaVia.Influx.Hydrology
             Inputs = new Collection<RainfallInput>();
             // The defaults are a 5-minute schedule, one day of run history, a one-day recompute
             // limit and a 15-minute timeout.
-            InfluxScheduler = new InfluxSchedulerConfiguration { Period = new PeriodSpan(5, PeriodSpanUnit.Minute) };
+            InfluxScheduler = new InfluxSchedulerConfiguration { Period = new PeriodSpan(5, PeriodSpanUnit.Minutes) };
             RunHistoryToKeep = TimeSpan.FromDays(1);
             MaxRecomputePeriod = TimeSpan.FromDays(1);
             ExecutionTimeout = TimeSpan.FromMinutes(15);

@@ -75,8 +75,7 @@ namespace FendaVia.Em2s
 
     public enum PeriodSpanUnit
     {
-        Minute,
-        Minutes = Minute,
+        Minutes,
         Hours
     }
 

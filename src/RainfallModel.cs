@@ -346,12 +346,11 @@ namespace FendaVia.Influx.Hydrology
                 }
 
                 // These two values are the earliest start and the latest end among the overlapped
-                // intervals, whatever their names say. Together with the current interval they
-                // form the merged span.
-                DateTime overlappedMaxDate = overlappedIntervals.Min(e => e.Start.Value);
-                DateTime overlappedMinDate = overlappedIntervals.Max(e => e.End.Value);
-                DateTime minDate = overlappedMaxDate.Min(interval.Start.Value);
-                DateTime maxDate = overlappedMinDate.Max(interval.End.Value);
+                // intervals. Together with the current interval they form the merged span.
+                DateTime overlappedMinDate = overlappedIntervals.Min(e => e.Start.Value);
+                DateTime overlappedMaxDate = overlappedIntervals.Max(e => e.End.Value);
+                DateTime minDate = overlappedMinDate.Min(interval.Start.Value);
+                DateTime maxDate = overlappedMaxDate.Max(interval.End.Value);
                 // The overlapped intervals are removed before the merged one is added, so the list
                 // never holds two intervals that overlap.
                 simplifiedIntervals.RemoveItems(overlappedIntervals);
@@ -557,8 +556,7 @@ namespace FendaVia.Influx.Hydrology
                 // that intervalIndex stays in step with the order of intervals.
                 var intervalTasks = intervals.Select(interval =>
                 {
-                    TaskProgress progress = context.Progress;
-                    return progress.CreateSubTask($"{interval.Start.Value} - {interval.End.Value}", 1);
+                    return context.Progress.CreateSubTask($"{interval.Start.Value} - {interval.End.Value}", 1);
                 }).ToArray();
                 int intervalIndex = 0;
 
@@ -705,7 +703,7 @@ namespace FendaVia.Influx.Hydrology
             {
                 // This returns true when the whole change is older than the allowed window, and in
                 // that case the change is dropped rather than computed.
-                if (IsRecomputationAllowed(change, currentTime))
+                if (IsOlderThanMaxRecomputePeriod(change, currentTime))
                 {
                     TraceSource.TraceInformation(
                         HydrologyResources.RecomputeLimited.FormatInvariantCulture(
@@ -734,7 +732,7 @@ namespace FendaVia.Influx.Hydrology
             return new IntervalTime(dateMin, dateMax);
         }
 
-        private bool IsRecomputationAllowed(TimeSeriesTrackerChange change, DateTime currentTime)
+        private bool IsOlderThanMaxRecomputePeriod(TimeSeriesTrackerChange change, DateTime currentTime)
         {
             return change.StartTime < currentTime.Add(-MaxRecomputePeriod) &&
                 change.EndTime < currentTime.Add(-MaxRecomputePeriod);

@@ -62,11 +62,11 @@ namespace FendaVia.Influx.Hydrology
                             var forecast = targetSample[time].FirstOrDefault(e => e.Time == time.Add(offset) && e.IsValidAndNotMissing());
                             if (forecast != null && forecast.IsValidAndNotMissing() && observed != null && observed.IsValidAndNotMissing())
                             {
-                                // Observed values go into "forecasts" and forecast values into
-                                // "observeds", and Rank receives them in that order, so swapping
-                                // either side changes which counts land in A to D.
-                                forecasts.Add(observed.Value);
-                                observeds.Add(forecast.Value);
+                                // Rank receives the observed values as references and the forecast
+                                // values as targets, so swapping either side changes which counts
+                                // land in A to D.
+                                observeds.Add(observed.Value);
+                                forecasts.Add(forecast.Value);
                                 // Only pairs where either side exceeds the threshold become
                                 // scatter points; all valid pairs still feed the contingency
                                 // counts.
@@ -86,7 +86,7 @@ namespace FendaVia.Influx.Hydrology
                     }
                     if (forecasts.Count > 0 || observeds.Count > 0)
                     {
-                        var rank = new Rank(forecasts, observeds, threshold);
+                        var rank = new Rank(observeds, forecasts, threshold);
                         var res = new HydroMeteoClientValues(offset.ToString("c", CultureInfo.InvariantCulture));
                         res.DoubleValues.Add(new ClientValue<double>(HydrologyResources.ObservedGreaterAndForecastGreater, rank.A));
                         res.DoubleValues.Add(new ClientValue<double>(HydrologyResources.ObservedLesserAndForecastGreater, rank.B));
@@ -167,12 +167,12 @@ namespace FendaVia.Influx.Hydrology
                         // → 1/3, 30 → 1/3, 50 → 0, 100 → 1/3.
                         foreach (var range in from r in intervals orderby r ascending select r)
                         {
-                            values.Add(range, (double)(from e in biases where e <= range select e).Count() / count);
+                            values.Add(range, (from e in biases where e <= range select e).Count() / count);
                             biases.RemoveAll(e => e <= range);
                         }
                         // The "100" key holds everything above the last bound, so the fractions
                         // always add up to 1.
-                        values.Add(100, (double)biases.Count / count);
+                        values.Add(100, biases.Count / count);
 
                         foreach (var value in values.Keys)
                         {
@@ -247,9 +247,9 @@ namespace FendaVia.Influx.Hydrology
                             //on aggrège au pas horaire    
                             foreach (var key in dico.Keys)
                             {
-                                var observations = dico[key];
-                                var min = observations.Min(e => e.Time);
-                                var max = observations.Max(e => e.Time);
+                                var forecastSamples = dico[key];
+                                var min = forecastSamples.Min(e => e.Time);
+                                var max = forecastSamples.Max(e => e.Time);
 
                                 // A run with one distinct time cannot be aggregated over a range,
                                 // so its samples are kept as they are.
@@ -257,12 +257,12 @@ namespace FendaVia.Influx.Hydrology
                                 {
                                     // Sub-hourly forecast steps are summed into hourly totals so
                                     // they line up with hourly-resampled observations.
-                                    var result2 = InfluxDataSampleHelper.AggregateDataSamples(min, max, TimeSpan.FromHours(1), AggregationFunction.Sum, observations);
-                                    result.Add(key, result2);
+                                    var hourlySamples = InfluxDataSampleHelper.AggregateDataSamples(min, max, TimeSpan.FromHours(1), AggregationFunction.Sum, forecastSamples);
+                                    result.Add(key, hourlySamples);
                                 }
                                 else
                                 {
-                                    result.Add(key, observations);
+                                    result.Add(key, forecastSamples);
                                 }
                             }
                         }

@@ -147,10 +147,10 @@ public class RainDetectionEngine
             // On recupère la plus petite date de début d'évènement dans les évènements à fusionner
             var oldestEventStartTime = allOtherRainEventsFollowingThisOne.First().StartTime;
             // On recupère la plus grande date de fin d'évènement dans les évènements à fusionner
-            var mostRecentEntStartTime = allOtherRainEventsFollowingThisOne.Max(x => x.EndTime);
+            var mostRecentEventEndTime = allOtherRainEventsFollowingThisOne.Max(x => x.EndTime);
             mergedEventStartTime = oldestEventStartTime < mergedEventStartTime ? oldestEventStartTime : mergedEventStartTime;
             // Max over nullable end times is non-null here because of the EndTime filter above.
-            mergedEventAdjustedEndTime = mostRecentEntStartTime > mergedEventAdjustedEndTime ? mostRecentEntStartTime.Value : mergedEventAdjustedEndTime;
+            mergedEventAdjustedEndTime = mostRecentEventEndTime > mergedEventAdjustedEndTime ? mostRecentEventEndTime.Value : mergedEventAdjustedEndTime;
         }
 
         // The state returns to 0 only SettleTime after the last merged event ends.
@@ -397,8 +397,8 @@ public class RainDetectionEngine
         {
             // Read can return events with no end time; these are filtered out, but First throws if
             // every returned event is still open.
-            var rainEventEndTime = existingEvents.Where(e => e.EndTime.HasValue).OrderByDescending(e => e.EndTime).First();
-            rainEvent.DryPeriod = rainEvent.StartTime - rainEventEndTime.EndTime!;
+            var previousRainEvent = existingEvents.Where(e => e.EndTime.HasValue).OrderByDescending(e => e.EndTime).First();
+            rainEvent.DryPeriod = rainEvent.StartTime - previousRainEvent.EndTime!;
         }
 
         // On regarde si un modèle en pca a été affecté
@@ -462,13 +462,13 @@ public class RainDetectionEngine
             var startTime = samples[i].Time;
             var endTime = startTime.Add(step);
 
-            // Despite its name this is a sliding-window sum anchored on each sample, covering [t,
-            // t + step); the largest sum is kept.
-            var max = samples.Where(e => e.Time >= startTime && e.Time < endTime).Sum(e => e.Value);
+            // A sliding-window sum anchored on each sample, covering [t, t + step); the largest sum
+            // is kept.
+            var windowSum = samples.Where(e => e.Time >= startTime && e.Time < endTime).Sum(e => e.Value);
 
-            if (max > result)
+            if (windowSum > result)
             {
-                result = max;
+                result = windowSum;
             }
         }
 

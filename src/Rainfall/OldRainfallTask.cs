@@ -94,7 +94,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
             // Check availability of radar data and extend forecast period if more recent data is available
             if (model.RadarTimeSeries != null) {
                 var radarDataSamples = model.RadarTimeSeries.GetBestDataSamples(timeOfForecast - model.RadarMaximumForecastAgeing, timeOfForecast.AddDays(1), queryFlags: TimeSeriesExtensionQueryFlags.None);
-                TraceSource.TraceVerbose(HydrologyResources.LoadedRadarData.FormatCurrentCulture(new object[] {radarDataSamples.Length}));
+                TraceSource.TraceVerbose(HydrologyResources.LoadedRadarData.FormatCurrentCulture(radarDataSamples.Length));
                 if (radarDataSamples.Length > 0) {
                     var maxTime = radarDataSamples.Max(c => c.Time);
                     var maxForecastTime = radarDataSamples.Max(c => c.GetForecastStartTime());
@@ -107,7 +107,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                         endTime = maxTime;
                         isRadarSourceValid = true;
                     } else {
-                        TraceSource.TraceWarning(HydrologyResources.NoRadarDataOrDataIsTooOld.FormatCurrentCulture(new object[] {model.RadarTimeSeries.Name}));
+                        TraceSource.TraceWarning(HydrologyResources.NoRadarDataOrDataIsTooOld.FormatCurrentCulture(model.RadarTimeSeries.Name));
                     }
                 }
             }
@@ -120,7 +120,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
         }
 
         private void Run(DateTime startTime, DateTime timeOfForecast, DateTime endTime) {
-            TraceSource.TraceInformation(HydrologyResources.ExecutingRainfallModel.FormatCurrentCulture(new object[] {model.Name, startTime, endTime}));
+            TraceSource.TraceInformation(HydrologyResources.ExecutingRainfallModel.FormatCurrentCulture(model.Name, startTime, endTime));
             // The execution is saved before any work, so a failed run still leaves a record with
             // its hindcast and forecast spans.
             var execution = context.ModelExecutionRepository.CreateNewModelExecution<OldRainfallModelExecution>(
@@ -166,13 +166,13 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                     radarData = LoadRadarData(radarDataStart, endTime);
                 }
 
-                context.Progress.ReportProgress(10, HydrologyResources.ComputingRawRain.FormatInvariantCulture(new object[] {startTime, endTime}));
-                TraceSource.TraceVerbose(HydrologyResources.ComputingRawRain.FormatInvariantCulture(new object[] {startTime, endTime}));
+                context.Progress.ReportProgress(10, HydrologyResources.ComputingRawRain.FormatInvariantCulture(startTime, endTime));
+                TraceSource.TraceVerbose(HydrologyResources.ComputingRawRain.FormatInvariantCulture(startTime, endTime));
                 ComputeRawRain(outputs, pluviometerData, radarData);
 
                 if (model.ComputeNetRain) {
-                    context.Progress.ReportProgress(30, HydrologyResources.ComputeNetRain.FormatInvariantCulture(new object[] {startTime, endTime}));
-                    TraceSource.TraceVerbose(HydrologyResources.ComputeNetRain.FormatInvariantCulture(new object[] {startTime, endTime}));
+                    context.Progress.ReportProgress(30, HydrologyResources.ComputeNetRain.FormatInvariantCulture(startTime, endTime));
+                    TraceSource.TraceVerbose(HydrologyResources.ComputeNetRain.FormatInvariantCulture(startTime, endTime));
                     ComputeNetRain(outputs, startTime);
                 }
 
@@ -193,7 +193,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
 
                 model.SaveModelFaultTimeSeries(timeOfForecast, computeDispatcherFactory: context.ComputeDispatcherFactory);
 
-                TraceSource.TraceInformation(HydrologyResources.EndExecutingRainfallModel.FormatCurrentCulture(new object[] {model.Name}));
+                TraceSource.TraceInformation(HydrologyResources.EndExecutingRainfallModel.FormatCurrentCulture(model.Name));
             } catch (Exception e) {
                 TraceSource.TraceException(e);
                 execution.Errors = e.ToString();
@@ -253,7 +253,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                 }
 
                 var data = dataSamples.Where(d => d.Time >= startTime && d.Time <= timeOfForecast).ToArray();
-                TraceSource.TraceVerbose(HydrologyResources.LoadedPluviometerData.FormatCurrentCulture(new object[] {modelPluviometer.Name, data.Length, valid ? HydrologyResources.Valid : HydrologyResources.Invalid}));
+                TraceSource.TraceVerbose(HydrologyResources.LoadedPluviometerData.FormatCurrentCulture(modelPluviometer.Name, data.Length, valid ? HydrologyResources.Valid : HydrologyResources.Invalid));
 
                 if (valid) {
                     // Kept gauges are summed per model time step. Steps still empty after that
@@ -359,8 +359,8 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                 this.context.CancellationToken.ThrowIfCancellationRequested();
                 context.Progress.ReportProgress(30 + (outputProgress++ * 20.0) / outputCount);
                 var netRainSamples = new List<DataSample<double>>();
-                var durationThreshold = output.Output.DetectionWindowDuration;
-                var initiallyDry = true;
+                var detectionWindowDuration = output.Output.DetectionWindowDuration;
+                var isDry = true;
                 var dryWeatherThreshold = output.Output.DryWeatherThreshold;
                 var initialLooses = output.Output.InitialLooses;
 
@@ -371,19 +371,19 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                     // The window is [t - DetectionWindowDuration, t), so the current step's own
                     // rain is not counted.
                     var timeWindowSum = output.RawRain
-                        .Where(d => d.Time >= currentTime - durationThreshold && d.Time < currentTime)
+                        .Where(d => d.Time >= currentTime - detectionWindowDuration && d.Time < currentTime)
                         .Sum(d => d.Value);
 
                     if (timeWindowSum >= initialLooses) {
-                        initiallyDry = false;
+                        isDry = false;
                     } else if (timeWindowSum <= dryWeatherThreshold) {
-                        initiallyDry = true;
+                        isDry = true;
                     }
 
                     // While dry, the part of the initial loss not yet filled is taken from this
                     // step. With InitialLooses 5, window sum 3 and raw 4, the loss is 2 and net is
                     // 2. With raw 1, net is clamped to 0.
-                    if (initiallyDry) {
+                    if (isDry) {
                         var allDryWeatherLoss = initialLooses > timeWindowSum ? initialLooses - timeWindowSum : 0;
                         var netValue = rawRainSample.Value > allDryWeatherLoss ? rawRainSample.Value - allDryWeatherLoss : 0;
                         netRainSamples.Add(InfluxDataSampleHelper.CreateRaw(rawRainSample.Time, Math.Round(netValue, 5)));
@@ -407,8 +407,7 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
                 var outputProgress = 0;
 
                 foreach (var output in outputs) {
-                    var cancellationToken = context.CancellationToken;
-                    cancellationToken.ThrowIfCancellationRequested();
+                    context.CancellationToken.ThrowIfCancellationRequested();
                     context.Progress.ReportProgress(50 + (outputProgress++ * 50.0 / outputCount));
 
                     var rawRainSamples = output.RawRain.Where(d => d.Time >= startTime).ToList();

@@ -235,12 +235,12 @@ namespace FendaVia.Influx.Hydrology.Rainfall
             {
                 // Haversine great-circle distance on a sphere of the given radius, returned in
                 // metres.
-                var sinPhi1 = Math.Sin(DegToRad(secondPoint.Latitude - firstPoint.Latitude) / 2);
-                var sinLambda2 = Math.Sin(DegToRad(secondPoint.Longitude - firstPoint.Longitude) / 2);
+                var sinHalfDeltaLatitude = Math.Sin(DegToRad(secondPoint.Latitude - firstPoint.Latitude) / 2);
+                var sinHalfDeltaLongitude = Math.Sin(DegToRad(secondPoint.Longitude - firstPoint.Longitude) / 2);
                 var lat1Rad = DegToRad(firstPoint.Latitude);
                 var lat2Rad = DegToRad(secondPoint.Latitude);
 
-                var a = sinPhi1 * sinPhi1 + sinLambda2 * sinLambda2 * Math.Cos(lat1Rad) * Math.Cos(lat2Rad);
+                var a = sinHalfDeltaLatitude * sinHalfDeltaLatitude + sinHalfDeltaLongitude * sinHalfDeltaLongitude * Math.Cos(lat1Rad) * Math.Cos(lat2Rad);
                 // Atan2 of sqrt(a) and sqrt(1 - a) gives the central angle.
                 var c = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
 

@@ -65,11 +65,11 @@ namespace FendaVia.Influx.Hydrology.Hydrologic
 				hotstartup.Load(inputHotstartupFile);
 			}
 
-			int counter = items.Count;
+			int count = items.Count;
 			int i = 0;
 			foreach (var item in items)
 			{
-				taskProgress.ReportProgress(i++ * 30.0 / counter + 40.0, StringHelper.FormatCurrentCulture(HydrologyResources.ComputingFlowItem, item.Name));
+				taskProgress.ReportProgress(i++ * 30.0 / count + 40.0, StringHelper.FormatCurrentCulture(HydrologyResources.ComputingFlowItem, item.Name));
 				cancellationToken.ThrowIfCancellationRequested();
 				TraceSource.TraceVerbose(StringHelper.FormatCurrentCulture(HydrologyResources.ComputingFlowItem, item.Name));
 				if (item.KFactor <= 0)
@@ -124,13 +124,13 @@ namespace FendaVia.Influx.Hydrology.Hydrologic
 		{
 			var deltaTime = -TimeStep.TotalMinutes;
 			var storageTimeConstant = (item.KFactor / item.Output.NumberOfLinearStorage);
-			var internalWaterflow = deltaTime / storageTimeConstant;
+			var decayExponent = deltaTime / storageTimeConstant;
 			double previousStorageResult = 0;
 			for (var i = 0; i < item.LinearStorageValues.Length; i++)
 			{
 				var storedValue = item.LinearStorageValues[i];
 				var inputOutputValue = i > 0 ? item.LinearStorageValues[i - 1] : rainValue;
-				previousStorageResult = Math.Exp(internalWaterflow) * storedValue + (1 - Math.Exp(internalWaterflow)) * inputOutputValue;
+				previousStorageResult = Math.Exp(decayExponent) * storedValue + (1 - Math.Exp(decayExponent)) * inputOutputValue;
 				// Values under 0.0005 are set to zero so that tails do not linger forever.
 				if (previousStorageResult < 0.0005)
 				{

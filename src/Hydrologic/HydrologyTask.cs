@@ -83,8 +83,8 @@ internal class HydrologyTask
             // the run takes more than 1 hour we don't won't the forecasts computed by the new run overlapping the former forecasts 
             if (hydrologyUserParameters != null)
             {
-                var overlapracycle = timeOfForecast.AddMinutes(-hydrologyUserParameters.HindcastMinutes);
-                queryCriteria = new ModelExecutionCriteria(this.model, startTime, overlapracycle, true);
+                var latestAllowedOrigin = timeOfForecast.AddMinutes(-hydrologyUserParameters.HindcastMinutes);
+                queryCriteria = new ModelExecutionCriteria(this.model, startTime, latestAllowedOrigin, true);
             }
            
             // The highest Id is taken as the most recent execution.
@@ -98,29 +98,29 @@ internal class HydrologyTask
             }
         }
 
-        var timeOfForecastRounded = timeOfForecast;
+        var endTime = timeOfForecast;
 
         // Check if we have valid forecasts
-        var secondInput = inputs[0];
+        var firstInput = inputs[0];
         
         // The first input alone decides how far ahead the forecast goes; the series is looked at
         // up to one day past TOF.
-        var timeSeriesValues = secondInput.TimeSeries.GetBestDataSamples(startTime, timeOfForecast.AddDays(1), false);
+        var timeSeriesValues = firstInput.TimeSeries.GetBestDataSamples(startTime, timeOfForecast.AddDays(1), false);
 
         if (timeSeriesValues is {Length: > 0})
         {
             // Check if really last time found is in the future
-            var maxTimeSeries = timeSeriesValues.Max(c => c.Time);
-            if (maxTimeSeries > timeOfForecast)
+            var lastSampleTime = timeSeriesValues.Max(c => c.Time);
+            if (lastSampleTime > timeOfForecast)
             {
                 // The end of the run moves to the last available sample, so it is never earlier
                 // than TOF.
-                timeOfForecastRounded = maxTimeSeries;
+                endTime = lastSampleTime;
             }
         }
 
-        TraceSource.TraceInformation(HydrologyResources.ExecutingHydrologyModel.FormatCurrentCulture(this.model.Name, startTime, timeOfForecastRounded));
-        Run(context, startTime, timeOfForecast, timeOfForecastRounded, previousRun);
+        TraceSource.TraceInformation(HydrologyResources.ExecutingHydrologyModel.FormatCurrentCulture(this.model.Name, startTime, endTime));
+        Run(context, startTime, timeOfForecast, endTime, previousRun);
         TraceSource.TraceInformation(HydrologyResources.EndExecutingHydrologicModel.FormatCurrentCulture(this.model.Name));
     }
 
@@ -162,7 +162,7 @@ internal class HydrologyTask
             int total = this.outputs.Length;
             int progress = 0;
             context.Progress.ReportOperation(HydrologyResources.LoadingData);
-            var lis = new List<HydrologyComputeItem>();
+            var computeItems = new List<HydrologyComputeItem>();
             foreach (var output in this.outputs)
             {
                 // Loading covers 0-40% of the progress bar and saving covers 70-100%; the engine
@@ -193,11 +193,11 @@ internal class HydrologyTask
                         convertedData.Add(x.DuplicateWithValue(x.Value * output.ReductionFactor * output.ImperviousFactor));
                     }
                 });
-                lis.Add(new HydrologyComputeItem(output, convertedData));
+                computeItems.Add(new HydrologyComputeItem(output, convertedData));
             }
 
             // Setup computation
-            var hydrologyEngine = new HydrologyComputeEngine(startTime, endTime, model.TimeStep, execution.RunDirectory, lis);
+            var hydrologyEngine = new HydrologyComputeEngine(startTime, endTime, model.TimeStep, execution.RunDirectory, computeItems);
             if (previousRunHotstartFile != null)
             {
                 hydrologyEngine.InputHotstartupFile = previousRunHotstartFile;
@@ -220,9 +220,9 @@ internal class HydrologyTask
             {
                 context.Progress.ReportOperation(HydrologyResources.SavingResults);
 
-                total = lis.Count;
+                total = computeItems.Count;
                 progress = 0;
-                foreach (var catchmentResult in lis)
+                foreach (var catchmentResult in computeItems)
                 {
                     context.Progress.ReportProgress(progress++ * 30D / total + 70D);
                     context.CancellationToken.ThrowIfCancellationRequested();

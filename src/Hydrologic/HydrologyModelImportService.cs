@@ -26,8 +26,8 @@ internal class HydrologyModelImportService : IConfigurationImport
 
     public void Update(IConfigurationImportContext context, Guid entityTargetId, byte[] fileContent)
     {
-        var outputTarget = context.AllEntities.OfType<HydrologyModel>().Single(m => m.Id == entityTargetId);
-        var outputs = outputTarget.GetOutputs(context.AllEntities).ToList();
+        var model = context.AllEntities.OfType<HydrologyModel>().Single(m => m.Id == entityTargetId);
+        var outputs = model.GetOutputs(context.AllEntities).ToList();
         
         // The parser reads from a path, so the uploaded bytes go to a temporary file that the
         // finally block always deletes.
@@ -43,10 +43,10 @@ internal class HydrologyModelImportService : IConfigurationImport
             
             foreach (var item in items)
             {
-                var trimedName = item.Name.Trim();
+                var trimmedName = item.Name.Trim();
                 // Names are trimmed and compared ignoring case, so " ab " in the file matches tag
                 // "AB". Only the first matching output is updated.
-                var catchment = outputs.FirstOrDefault(o => o.SubCatchment.Tag.Equals(trimedName, StringComparison.OrdinalIgnoreCase));
+                var catchment = outputs.FirstOrDefault(o => o.SubCatchment.Tag.Equals(trimmedName, StringComparison.OrdinalIgnoreCase));
                 if (catchment != null)
                 {
                     catchment.SlopeFactor = item.Slope;
@@ -91,33 +91,33 @@ internal class HydrologyModelImportService : IConfigurationImport
         var items = new List<CatchmentItem>();
         
         var doc = XDocument.Parse(File.ReadAllText(fileName));
-        foreach (var m in doc.Element("Liste").Elements("Bassin_versant"))
+        foreach (var catchment in doc.Element("Liste").Elements("Bassin_versant"))
         {
-            var infos = m.Element("Informations").Elements("Information");
-            var parameters = m.Element("Parametres").Elements("Parametre");
+            var infos = catchment.Element("Informations").Elements("Information");
+            var parameters = catchment.Element("Parametres").Elements("Parametre");
             
-            var mi = new CatchmentItem();
+            var catchmentItem = new CatchmentItem();
             foreach (var info in infos)
             {
                 if ((string) info.Attribute("Nom") == "Nom_Long")
                 {
-                    mi.Name = info.Value;
+                    catchmentItem.Name = info.Value;
                 }
                 else if ((string)info.Attribute("Nom") == "Surface")
                 {
-                    mi.Surface = double.Parse(info.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.Surface = double.Parse(info.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)info.Attribute("Nom") == "Longueur")
                 {
-                    mi.Length = double.Parse(info.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.Length = double.Parse(info.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)info.Attribute("Nom") == "Pente")
                 {
-                    mi.Slope = double.Parse(info.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.Slope = double.Parse(info.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)info.Attribute("Nom") == "Coef_impermeabilisation")
                 {
-                    mi.ImperviousFactor = double.Parse(info.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.ImperviousFactor = double.Parse(info.Value, CultureInfo.InvariantCulture);
                 }
             }
             // Parameters absent from the file stay at zero on the item and are still copied onto
@@ -126,26 +126,26 @@ internal class HydrologyModelImportService : IConfigurationImport
             {
                 if ((string) parameter.Attribute("Nom") == "Debit_tps_sec")
                 {
-                    mi.DryWeatherFlow = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.DryWeatherFlow = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)parameter.Attribute("Nom") == "Nb_reservoirs")
                 {
-                    mi.NumberOfLinearStorage = int.Parse(parameter.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.NumberOfLinearStorage = int.Parse(parameter.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)parameter.Attribute("Nom") == "Tps_reponse")
                 {
-                    mi.KFactor = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.KFactor = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
                 }
                 else if ((string)parameter.Attribute("Nom") == "Coef_reduction")
                 {
-                    mi.ReductionFactor = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
+                    catchmentItem.ReductionFactor = double.Parse(parameter.Value, CultureInfo.InvariantCulture);
                 }
             }
             
             // Entries without a usable name are dropped, since nothing could match them.
-            if (!string.IsNullOrWhiteSpace(mi.Name))
+            if (!string.IsNullOrWhiteSpace(catchmentItem.Name))
             {
-                items.Add(mi);
+                items.Add(catchmentItem);
             }
         }
         return items;

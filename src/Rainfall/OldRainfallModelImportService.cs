@@ -33,16 +33,16 @@ internal class OldRainfallModelImportService : IConfigurationImport
         try
         {
             File.WriteAllBytes(temporaryFileName, fileContent);
-            var rfItems = LoadFromFile(temporaryFileName);
-            context.ReportMessage(StringHelper.FormatCurrentCulture(HydrologyResources.DetectedCatchmentsInFile, rfItems.Count));
+            var catchmentItems = LoadFromFile(temporaryFileName);
+            context.ReportMessage(StringHelper.FormatCurrentCulture(HydrologyResources.DetectedCatchmentsInFile, catchmentItems.Count));
 
-            foreach (var item in rfItems)
+            foreach (var item in catchmentItems)
             {
-                var trimedName = item.Name.Trim();
+                var trimmedName = item.Name.Trim();
                 // A catchment matches an output when the trimmed name equals the subcatchment Tag,
                 // ignoring case. When several outputs share a Tag, only the first one matched is
                 // updated.
-                var output = allOutputs.FirstOrDefault(o => o.SubCatchment.Tag.Equals(trimedName, StringComparison.OrdinalIgnoreCase));
+                var output = allOutputs.FirstOrDefault(o => o.SubCatchment.Tag.Equals(trimmedName, StringComparison.OrdinalIgnoreCase));
                 if (output != null)
                 {
                     // The file gives the duration in minutes. For example, 90 becomes 1 h 30 min.

@@ -108,8 +108,7 @@ namespace FendaVia.Influx.Hydrology
 
         public void ExecuteTask(IInfluxTaskExecutionContext context)
         {
-            var entityStore = context.EntityStore;
-            var task = new Hydrologic.HydrologyTask(this, entityStore);
+            var task = new Hydrologic.HydrologyTask(this, context.EntityStore);
 
             task.Execute(context);
         }

@@ -43,7 +43,7 @@ public class HierarchyBuilder : IHierarchyBuilderExtender
         var entityNode = new EntityHierarchyNode(entity);
 
         // ToArray takes a snapshot of the query before the loop recurses into each output.
-        foreach (var output in store.GetEntities<OldRainfallModelOutput>().Where(e => e.Parent == entity).Cast<OldRainfallModelOutput>().ToArray())
+        foreach (var output in store.GetEntities<OldRainfallModelOutput>().Where(e => e.Parent == entity).ToArray())
         {
             if (output is ITimeSeriesBase)
             {

@@ -8,7 +8,7 @@ namespace FendaVia.Influx.Hydrology
     /// Serializable name and value pair, the unit of every result list sent to clients under the
     /// hydrology contract namespace.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     public class ClientValue<TValue>
     {
         public ClientValue(string name, TValue value)

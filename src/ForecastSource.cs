@@ -7,7 +7,7 @@ namespace FendaVia.Influx.Hydrology;
 /// Forecast source
 /// </summary>
 [LocalizableDisplayName(typeof (HydrologyResources), "ForecastSource")]
-[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 public enum ForecastSource
 {
     /// <summary>

@@ -4,7 +4,7 @@ using FendaVia.Em2s;
 namespace FendaVia.Influx.Hydrology;
 
 [LocalizableDisplayName(typeof (HydrologyResources), "HindcastSource")]
-[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 public enum HindcastSource
 {
     /// <summary>

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 
 namespace FendaVia.Influx.Hydrology
 {
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     public class HydroMeteoClientValues
     {
         #region Constructors

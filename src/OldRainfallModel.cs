@@ -24,7 +24,7 @@ namespace FendaVia.Influx.Hydrology
     /// <summary>
     /// Legacy rainfall model combining gauges and radar; runs every five minutes and on demand.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(HydrologyResources), "OldRainfallModel")]
     public class OldRainfallModel : OldRainfallModel<OldRainfallModelOutput>, IScheduledTask, ITaskWithUserOptions
     {

@@ -18,7 +18,7 @@ using FendaVia.Influx.Hydrology;
 namespace FendaVia.Influx.Hydrology
 {
 
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(HydrologyResources), "RainfallModelOutput")]
     public class OldRainfallModelOutput : OldRainfallCoreModelOutput
     {

@@ -22,7 +22,7 @@ using FendaVia.Influx.Hydrology.RainDetection;
 
 namespace FendaVia.Influx.Hydrology
 {
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(HydrologyResources), "RainDetectionModel")]
     public class RainDetectionTask : ITaskWithUserOptions
     {

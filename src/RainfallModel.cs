@@ -26,8 +26,7 @@ using ForecastData = FendaVia.Em2s.TimeSeries.ForecastData;
 
 namespace FendaVia.Influx.Hydrology
 {
-    [DataContract(Namespace =
-        "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     [LocalizableDisplayName(typeof(HydrologyResources), "RainfallModel")]
     public class RainfallModel : InfluxRainfallModel, ITaskWithUserOptions, IOfflineSimulationTask
     {

@@ -24,7 +24,7 @@ namespace FendaVia.Influx.Hydrology
     /// User-run parameters carrying a time window; the data contract namespace is part of the
     /// serialized form, so changing it breaks reading stored parameters.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+    [DataContract(Namespace = Consts.DataContractNamespace)]
     public class RainfallUserRunUserParameters : TaskUserParameters
     {
         #region Constructor

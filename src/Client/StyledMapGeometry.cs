@@ -9,7 +9,7 @@ namespace FendaVia.Influx.Hydrology.Client;
 /// <summary>
 /// Geometry with style
 /// </summary>
-[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 public class StyledMapGeometry
 {
     public StyledMapGeometry(MapGeometry geometry, Color color, string description)

@@ -6,7 +6,7 @@ namespace FendaVia.Influx.Hydrology.Hydrologic;
 /// <summary>
 /// Hydrologic model specific user inputs
 /// </summary>
-[DataContract(Namespace = "http://schemas.fendavia.com/influx/hydrology/1.0.0")]
+[DataContract(Namespace = Consts.DataContractNamespace)]
 public class HydrologyRunUserParameters : TaskUserParameters
 {
     /// <summary>

@@ -81,8 +81,8 @@ namespace FendaVia.Influx.Hydrology.Rainfall {
             if (runOptions != null) {
                 startTime = timeOfForecast.AddMinutes(-runOptions.HindcastMinutes);
             } else {
-                var lastExecutionAfterSpinup = new ModelExecutionCriteria(model, timeOfForecast - model.SpinupDuration, timeOfForecast, true);
-                var activeLastExecution = context.ModelExecutionRepository.GetModelExecution<OldRainfallModelExecution>(lastExecutionAfterSpinup)
+                var spinupExecutionCriteria = new ModelExecutionCriteria(model, timeOfForecast - model.SpinupDuration, timeOfForecast, true);
+                var activeLastExecution = context.ModelExecutionRepository.GetModelExecution<OldRainfallModelExecution>(spinupExecutionCriteria)
                     .OrderBy(m => m.ForecastTime).LastOrDefault();
                 if (activeLastExecution != null) {
                     startTime = activeLastExecution.ForecastTime - model.HindcastOffset;
